@@ -1,0 +1,11 @@
+using WorkSpaceOnePublisher.Models;
+
+namespace WorkSpaceOnePublisher.PackagePublishers
+{
+    internal class ExePublisher : PackagePublisherBase
+    {
+        internal ExePublisher(IWorkSpaceOneConnectionData connectionData) : base(connectionData)
+        {
+        }
+    }
+}

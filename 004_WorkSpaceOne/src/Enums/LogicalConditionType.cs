@@ -1,0 +1,14 @@
+using System.ComponentModel;
+
+namespace WorkSpaceOne.Enums
+{
+    internal enum LogicalConditionType
+    {
+        [Description("END")]
+        End,
+        [Description("AND")]
+        And,
+        [Description("OR")]
+        Or
+    }
+}

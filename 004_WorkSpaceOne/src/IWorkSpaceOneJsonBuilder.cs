@@ -1,0 +1,9 @@
+using WorkSpaceOne.Models.WorkSpaceOne;
+
+namespace WorkSpaceOne
+{
+    public interface IWorkSpaceOneJsonBuilder
+    {
+        WorkSpaceOneAppData BuildWorkSpaceOneAppData(string packageFilePath, string svmTaskData);
+    }
+}

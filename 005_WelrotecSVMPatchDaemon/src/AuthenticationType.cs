@@ -1,0 +1,8 @@
+namespace Welrotec.SVM.Patch.Daemon
+{
+	enum AuthenticationType
+	{
+		Basic,
+		Certificate
+	}
+}
