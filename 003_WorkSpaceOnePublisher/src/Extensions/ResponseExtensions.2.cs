@@ -7,7 +7,7 @@ using System.Xml.Linq;
 
 namespace WorkSpaceOnePublisher.Extensions
 {
-    static class ResponseExtensions
+    static partial class ResponseExtensions
     {
         internal static void SetResponse(this Response response, HttpWebResponse httpWebResponse, HttpMethod httpMethod)
         {

@@ -9,7 +9,7 @@ using WorkSpaceOnePublisher.Models;
 
 namespace WorkSpaceOnePublisher.Extensions
 {
-    public static class ResponseExtensions
+    public static partial class ResponseExtensions
     {
 
 

@@ -1,0 +1,6 @@
+namespace WorkSpaceOne.Models.WorkSpaceOne
+{
+  public interface IDataContingency
+  {
+  }
+}

@@ -1,0 +1,6 @@
+namespace SVMReportingTool
+{
+    abstract class Data
+    {
+    }
+}
