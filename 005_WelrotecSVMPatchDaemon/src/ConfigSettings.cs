@@ -79,6 +79,6 @@ namespace Welrotec.SVM.Patch.Daemon
 		void Load();
 		void Save();
 		void LogConfiguration();
-		void OverrideSvmPoll(string tag, TimeSpan? delay, TimeSpan? cumulativeMaxDelay = null);
+		void OverrideSvmPoll(string tag, TimeSpan? delay = null, TimeSpan? cumulativeMaxDelay = null);
 	}
 }

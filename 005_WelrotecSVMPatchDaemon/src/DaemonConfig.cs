@@ -237,7 +237,7 @@ namespace Welrotec.SVM.Patch.Daemon {
             }
         }
 
-        public void OverrideSvmPoll(string tag, TimeSpan? delay, TimeSpan? cumulativeMaxDelay = null) {
+        public void OverrideSvmPoll(string tag, TimeSpan? delay = null, TimeSpan? cumulativeMaxDelay = null) {
             if (SvmPollOverrideReason != null && tag != null && SvmPollOverrideReason != tag) {
                 DaemonLogger.Log.Trace($"Ignoring mismatched delay tag '{tag}' (currently {SvmPollOverrideReason})");
                 return;

@@ -48,7 +48,7 @@ namespace Welrotec.SVM.Patch.Daemon
                 const string matchProduct = "\ncsi_product_id:29837\n";
                 var matchVersion = string.Format("\ncsi_version:{0}.", _data.AgentVersion.Major);
 
-                foreach (var u in wsus.GetUpdates(UpdateSources.MicrosoftUpdate).Where(u =>
+                foreach (var u in wsus.GetUpdates(UpdateSources.Other).Where(u =>
                     u.Description.Contains(matchProduct) && u.Description.Contains(matchVersion)).ToList())
                 {
                     try

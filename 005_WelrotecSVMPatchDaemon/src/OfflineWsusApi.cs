@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.UpdateServices.Administration;
 using Newtonsoft.Json;
@@ -14,6 +15,14 @@ namespace Welrotec.SVM.Patch.Daemon
         private readonly IEnumerable<TargetGroup> TargetGroups;
         private readonly IEnumerable<TargetGroup> TargetGroupsTree;
         private readonly IServiceProvider _services;
+
+        public OfflineWsusApi(IServiceProvider services, string serverName, IEnumerable<TargetGroup> targetGroups)
+        {
+            _services = services;
+            ServerName = serverName;
+            TargetGroups = targetGroups ?? Enumerable.Empty<TargetGroup>();
+            TargetGroupsTree = TargetGroup.Trees(TargetGroups.ToLookup(g => g.ParentGroup)) ?? Enumerable.Empty<TargetGroup>();
+        }
 
         public Guid ServerId { get; }
 
@@ -40,7 +49,7 @@ namespace Welrotec.SVM.Patch.Daemon
 
         public IFileCacheEntry CreateSdpFile(IFileCacheEntry file, TaskResponse task, PublishPackageTaskData data)
         {
-            var options = new FileCacheOptions(null, task.TaskId, data.PackageGuid, data.PackageGuid.ToString() + ".sdp.json", CacheConflict.Replace, 3, 0.5, null);
+            var options = new FileCacheOptions(task.TaskId, data.PackageGuid, data.PackageGuid.ToString() + ".sdp.json", CacheConflict.Replace, 3, 0.5, null);
             return UtilityExtensions.GetService<IFileCache>(_services).AllocateFile(options,
                 entry => File.WriteAllText(entry.LocalPath, JsonConvert.SerializeObject(data)));
         }

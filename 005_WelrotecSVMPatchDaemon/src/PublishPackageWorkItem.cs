@@ -70,7 +70,7 @@ namespace Welrotec.SVM.Patch.Daemon
                 $"\ncsi_package_sha1_hash:{data.PackageSha1Hash}":
                 $"\ncsi_vpm_id:{data.VendorPatchModuleId}";
             var wsus = services.GetService<IWsusApi>();
-            foreach (var u in wsus.GetUpdates(UpdateSources.MicrosoftUpdate).Where(u => u.Description.Contains(matchProduct + "\n") ||
+            foreach (var u in wsus.GetUpdates(UpdateSources.Other).Where(u => u.Description.Contains(matchProduct + "\n") ||
                                                  u.Description.Contains(matchProduct + "<")).ToList())
             {
                 try

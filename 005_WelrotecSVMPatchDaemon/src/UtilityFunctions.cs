@@ -22,5 +22,15 @@ namespace Welrotec.SVM.Patch.Daemon
         {
             return GetHash<SHA256CryptoServiceProvider>(data);
         }
+
+        public static void Catching<E>(Action action) where E : Exception
+        {
+            try { action(); } catch (E) { }
+        }
+
+        public static void Catching<E1, E2>(Action action) where E1 : Exception where E2 : Exception
+        {
+            try { action(); } catch (E1) { } catch (E2) { }
+        }
     }
 }

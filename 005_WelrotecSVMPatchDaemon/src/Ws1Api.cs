@@ -14,7 +14,6 @@ using WorkSpaceOnePublisher;
 using WorkSpaceOnePublisher.Models;
 using WorkSpaceOnePublisher.PackageUploaders;
 
-using Welrotec.SVM.Patch.Flexnet;
 using Welrotec.SVM.Patch.Daemon.Serialization;
 
 namespace Welrotec.SVM.Patch.Daemon

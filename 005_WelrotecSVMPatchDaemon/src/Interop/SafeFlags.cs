@@ -1,6 +1,6 @@
 using System;
 
-namespace Interop
+namespace Welrotec.SVM.Patch.Daemon.Interop
 {
 	internal enum WinTrustDataChoice : uint
 	{

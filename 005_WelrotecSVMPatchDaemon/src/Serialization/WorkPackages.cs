@@ -34,6 +34,7 @@ namespace Welrotec.SVM.Patch.Daemon.Serialization
 		Uninstall       = 1,
 		Custom          = 2,
 		AgentDeployment = 3,
+		Unknown         = -1,
 	}
 
 	public enum SpsPackageArchitecture
@@ -41,6 +42,7 @@ namespace Welrotec.SVM.Patch.Daemon.Serialization
 		only32 = 0,
 		only64 = 1,
 		both32and64 = 2,
+		unknown = 3,
 	}
 
 	public enum SpsScriptType
