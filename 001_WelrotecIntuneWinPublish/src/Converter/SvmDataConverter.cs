@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using WorkSpaceOne.Extensions;
 
 namespace Welrotec.IntuneWinPublish.Converter
 {

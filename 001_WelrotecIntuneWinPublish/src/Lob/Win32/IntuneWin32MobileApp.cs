@@ -34,6 +34,7 @@ namespace Welrotec.IntuneWinPublish.Lob.Win32
             createApp.MinimumMemoryInMB = MinimumMemoryInMB;
             createApp.MinimumNumberOfProcessors = MinimumNumberOfProcessors;
             createApp.MinimumCpuSpeedInMHz = MinimumCpuSpeedInMHz;
+            createApp.MinimumSupportedWindowsRelease = MinimumSupportedWindowsRelease;
             createApp.SetupFilePath = intunePackage?.IntuneApplicationInfo?.SetupFile;
             createApp.Rules = Rules;
             createApp.InstallExperience = InstallExperience;

@@ -1,6 +1,0 @@
-using Microsoft.Graph;
-
-namespace Welrotec.IntuneWinPublish.Lob
-{
-    public delegate MobileLobApp CreateAppCallBack(string contentVersionId);
-}
