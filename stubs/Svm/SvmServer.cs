@@ -88,7 +88,11 @@ namespace Svm
 				try { ctx = _listener.GetContext(); }
 				catch (Exception) { return; }
 				try { Handle(ctx); }
-				catch (Exception ex) { Reply(ctx, 500, new { success = false, error = -1, message = ex.Message }); }
+				catch (Exception ex)
+				{
+					try { Reply(ctx, 500, new { success = false, error = -1, message = ex.Message }); }
+					catch (Exception) { } // the response was already sent
+				}
 			}
 		}
 
