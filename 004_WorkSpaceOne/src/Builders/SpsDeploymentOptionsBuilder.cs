@@ -51,7 +51,7 @@ namespace WorkSpaceOne.Builders
 
         private string GetRestartValue()
         {
-            if (_svmData.DeviceRestart.FirstOrDefault().Equals(3))
+            if (_svmData.DeviceRestart?.Contains(3) == true)
             {
                 return "ForceRestart";
             }
