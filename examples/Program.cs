@@ -1,0 +1,14 @@
+// Runs one example: "reporting" (007 data classes).
+using System;
+
+static class Program
+{
+    static void Main(string[] args)
+    {
+        switch (args.Length > 0 ? args[0] : "")
+        {
+            case "reporting": Reporting.Run(); break;
+            default: Console.WriteLine("usage: Examples.exe reporting"); break;
+        }
+    }
+}
