@@ -31,7 +31,7 @@ namespace Stubs.Cloud
                     return StorageError(400, "InvalidBlockList", "The specified block list is invalid.");
                 }
                 file.Content = ids.SelectMany(id => file.Blocks[id]).ToArray();
-                file.Blocks.Clear();
+                file.BlockIds = ids;
                 return Created();
             }
             return StorageError(400, "InvalidQueryParameterValue", "Only Put Block and Put Block List are served.");

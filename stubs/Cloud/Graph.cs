@@ -6,6 +6,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 
@@ -31,6 +32,16 @@ namespace Stubs.Cloud
             {
                 var id = Guid.NewGuid().ToString();
                 Groups.Add(new JObject { ["id"] = id, ["displayName"] = displayName, ["securityEnabled"] = true, ["mailEnabled"] = false });
+                return id;
+            }
+        }
+
+        public string AddCategory(string displayName)
+        {
+            lock (_sync)
+            {
+                var id = Guid.NewGuid().ToString();
+                Categories.Add(new JObject { ["@odata.type"] = "#microsoft.graph.mobileAppCategory", ["id"] = id, ["displayName"] = displayName });
                 return id;
             }
         }
@@ -184,7 +195,11 @@ namespace Stubs.Cloud
                 {
                     return GraphError(400, "BadRequest", "fileEncryptionInfo is required.");
                 }
-                var complete = stored.Content != null && stored.Content.LongLength == (long?)stored.Json["sizeEncrypted"];
+                // Intune accepts the upload when it is whole and its HMAC-SHA256 (the first 32 bytes, over the rest) is the committed mac.
+                var content = stored.Content;
+                var complete = content != null && content.LongLength == (long?)stored.Json["sizeEncrypted"] && content.Length > 32
+                    && new HMACSHA256(Convert.FromBase64String((string)stored.EncryptionInfo["macKey"])).ComputeHash(content, 32, content.Length - 32)
+                        .SequenceEqual(Convert.FromBase64String((string)stored.EncryptionInfo["mac"]));
                 stored.Json["uploadState"] = complete ? "commitFileSuccess" : "commitFileFailed";
                 stored.Json["isCommitted"] = complete;
                 return new Reply(200);
@@ -244,7 +259,7 @@ namespace Stubs.Cloud
         public List<JObject> Assignments { get; } = new List<JObject>();
     }
 
-    /// <summary>A content file: its Graph entry, the blocks put to its blob URL, the committed bytes and encryption info.</summary>
+    /// <summary>A content file: its Graph entry, the blocks put to its blob URL, the block list, the committed bytes and encryption info.</summary>
     public class StoredFile
     {
         public StoredFile(string contentVersionId, string id)
@@ -260,6 +275,9 @@ namespace Stubs.Cloud
         public JObject Json { get; set; }
 
         public Dictionary<string, byte[]> Blocks { get; } = new Dictionary<string, byte[]>();
+
+        /// <summary>The block ids of the last Put Block List.</summary>
+        public List<string> BlockIds { get; set; }
 
         /// <summary>The blob's bytes after Put Block List.</summary>
         public byte[] Content { get; set; }
