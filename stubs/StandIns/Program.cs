@@ -1,10 +1,13 @@
-// The person's start program for the stand-ins: starts the SVM server stand-in, prints its URL and writes the daemon's
-// registry values under HKLM\Software\Welrotec\SVMPatch that point at it, as the configuration UI would.
+// The person's start program for the stand-ins: starts the SVM server stand-in (and, for --dist WS1, the Workspace ONE
+// stand-in; for --dist Intune, the Azure AD/Graph/blob stand-in), prints their URLs and writes the daemon's registry
+// values under HKLM\Software\Welrotec\SVMPatch that point at them, as the configuration UI would.
 // mono StandIns.exe [--dist WSUS|Intune|WS1] [--queue tasks.json]...; then start the daemon with the same MONO_REGISTRY_PATH.
 using System;
 using System.IO;
 using Microsoft.Win32;
+using Stubs.Cloud;
 using Svm;
+using Ws1;
 
 static class Program
 {
@@ -12,6 +15,9 @@ static class Program
 	{
 		var dist = "WSUS";
 		using (var svm = new SvmServer { Log = Console.Out })
+		using (var ws1 = new Ws1Server("standin-tenant"))
+		using (var cloud = new CloudStandIn())
+		using (var key = Registry.LocalMachine.CreateSubKey(@"Software\Welrotec\SVMPatch"))
 		{
 			for (var i = 0; i + 1 < args.Length; i += 2)
 			{
@@ -22,17 +28,40 @@ static class Program
 			var account = Guid.NewGuid().ToString("N");
 			svm.AddAccountToken(account);
 			Console.WriteLine("SVM server stand-in: " + svm.Url);
+			key.SetValue("SvmServer", svm.Url.ToString());
+			key.SetValue("AccountAuthToken", account);
+			key.SetValue("SvmToken", "standin"); // the uid of the SVM URLs; the daemon logs in again on 401 only when it is set
+			foreach (var stale in new[] { "RefreshToken", "TempToken", "SvmPollPeriodOverride", "SvmPollOverrideReason" })
+				key.DeleteValue(stale, false);
+			key.SetValue("SvmPollPeriod", "00:00:10");
+			key.SetValue("DistributionSystem", dist);
+			key.SetValue("WsusServer", "http://wsus-standin:8530/"); // the WSUS stand-in lives inside the daemon, by server name
 
-			using (var key = Registry.LocalMachine.CreateSubKey(@"Software\Welrotec\SVMPatch"))
+			if (dist.Equals("WS1", StringComparison.OrdinalIgnoreCase))
 			{
-				key.SetValue("SvmServer", svm.Url.ToString());
-				key.SetValue("AccountAuthToken", account);
-				key.SetValue("SvmToken", "standin"); // the uid of the SVM URLs; the daemon logs in again on 401 only when it is set
-				foreach (var stale in new[] { "RefreshToken", "TempToken", "SvmPollPeriodOverride", "SvmPollOverrideReason" })
-					key.DeleteValue(stale, false);
-				key.SetValue("SvmPollPeriod", "00:00:10");
-				key.SetValue("DistributionSystem", dist);
-				key.SetValue("WsusServer", "http://wsus-standin:8530/"); // the WSUS stand-in lives inside the daemon, by server name
+				ws1.AddAccount("svmpatch", "ws1-password");
+				var group = ws1.AddOrganizationGroup("SVM Patch", "svmpatch");
+				Console.WriteLine("Workspace ONE stand-in: " + ws1.Start());
+				key.SetValue("Ws1Server", ws1.Url.ToString());
+				key.SetValue("Ws1AuthType", "Basic");
+				key.SetValue("Ws1UserName", "svmpatch");
+				key.SetValue("Ws1Password", "ws1-password");
+				key.SetValue("Ws1TenantId", ws1.TenantCode);
+				key.SetValue("Ws1OrgGroupId", group.ToString());
+			}
+			else if (dist.Equals("Intune", StringComparison.OrdinalIgnoreCase))
+			{
+				var tenant = Guid.NewGuid().ToString();
+				var client = Guid.NewGuid().ToString();
+				cloud.RegisterApplication(tenant, client, "intune-secret");
+				var group = cloud.AddGroup("SVM Patch Devices");
+				cloud.Start();
+				Console.WriteLine($"Azure AD/Graph/blob stand-in: proxy {cloud.ProxyUrl}; start the daemon with https_proxy={cloud.ProxyUrl} no_proxy=127.0.0.1,localhost");
+				key.SetValue("ClientId", client);
+				key.SetValue("TenantId", tenant);
+				key.SetValue("ClientSecret", "intune-secret");
+				key.SetValue("AppCategory", "SVM Patches");
+				key.SetValue("IntuneObjectId", group);
 			}
 			Console.WriteLine($"Registry written (MONO_REGISTRY_PATH={Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH") ?? "unset: /etc/mono/registry"}), DistributionSystem={dist}");
 			Console.WriteLine("Type a task JSON file to queue it; an empty line or Ctrl-C stops.");
