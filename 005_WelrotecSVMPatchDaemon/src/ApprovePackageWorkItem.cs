@@ -33,7 +33,7 @@ namespace Welrotec.SVM.Patch.Daemon
             List<string> invalidTargetGroups = null;
             try
             {
-                wsus.SetPackageApproval(data.PackageId, data.PackageRevision, config.WsusTargetGroups, out wsusTargetGroups, out invalidTargetGroups);
+                wsus.SetPackageApproval(data.PackageId, data.PackageRevision, data.TargetGroups ?? config.WsusTargetGroups, out wsusTargetGroups, out invalidTargetGroups);
             }
             catch (WsusObjectNotFoundException e)
             {

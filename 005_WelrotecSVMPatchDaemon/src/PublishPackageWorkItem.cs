@@ -216,7 +216,7 @@ namespace Welrotec.SVM.Patch.Daemon
             bool bSpsPackage = !string.IsNullOrEmpty(data.VendorPatchModuleId);
             bool bWizardPackage = !string.IsNullOrEmpty(data.WizardId);
 
-            if (!bNPActionPackage && !bSpsPackage && !bWizardPackage)
+            if (!bNPActionPackage && !bSpsPackage && !bWizardPackage && data.SpsPackageType != SpsPackageType.AgentDeployment)
             {
                 throw new WorkExecutionException("Unknown package type. template_id, vpm_id or wizard_id is not provided.");
             }else if(bNPActionPackage && bSpsPackage)

@@ -28,6 +28,9 @@ namespace Welrotec.SVM.Patch.Daemon
     /// <summary> Loads and saves the [RegValue] properties of a [RegRoot] class </summary>
     internal static class RegSerializer
     {
+        /// <summary> Mono's registry emulation is not thread-safe: the poll loop saves while a service command reloads </summary>
+        static readonly object Sync = new object();
+
         static (PropertyInfo Property, RegValueAttribute Value)[] Values(object obj) =>
             obj.GetType().GetProperties()
                 .Select(p => (p, p.GetCustomAttribute<RegValueAttribute>()))
@@ -43,6 +46,7 @@ namespace Welrotec.SVM.Patch.Daemon
         /// <summary> Sets each property from its value; a missing value takes the [DefaultValue], a bad one too (or keeps the property's own) </summary>
         public static void Load(object obj)
         {
+            lock (Sync)
             using (var root = OpenRoot(obj, false))
             {
                 foreach (var (prop, reg) in Values(obj))
@@ -75,6 +79,7 @@ namespace Welrotec.SVM.Patch.Daemon
         /// <summary> Writes each property to its value; null deletes the value </summary>
         public static void Save(object obj)
         {
+            lock (Sync)
             using (var root = OpenRoot(obj, true))
             {
                 foreach (var (prop, reg) in Values(obj))

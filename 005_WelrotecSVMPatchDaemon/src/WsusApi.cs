@@ -198,7 +198,7 @@ namespace Welrotec.SVM.Patch.Daemon
 
             var groupIds = targetGroups.Select(g => new Guid(g));
             var wantedGroupIds = new HashSet<Guid>(groupIds);
-            var requestedGroups = groupIds.Select(g => _wusa.GetComputerTargetGroup(g));
+            var requestedGroups = groupIds.Select(g => Squash<WsusObjectNotFoundException, Guid, IComputerTargetGroup>(g, _wusa.GetComputerTargetGroup));
             missingGroups = requestedGroups
                 .Zip(targetGroups, (group, name) => Tuple.Create(group, name))
                 .Where(t => t.Item1 == null)
