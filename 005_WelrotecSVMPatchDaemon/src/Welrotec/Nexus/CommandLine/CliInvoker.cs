@@ -47,12 +47,12 @@ namespace Welrotec.Nexus.CommandLine
 			Parameters = new CliProvidedParameters(Action);
 			for (var i = 0; i < args.Length; i++)
 			{
-				var arg = args[i];
-				var name = FlagName(arg);
 				if (i == verbAt)
 				{
 					continue;
 				}
+				var arg = args[i];
+				var name = FlagName(arg);
 				if (name == null)
 				{
 					Parameters.TryProvidePositional(arg);
