@@ -13,6 +13,10 @@ using Svm;
 using Welrotec.SVM.Patch.Daemon;
 using Xunit;
 
+// The daemon keeps process-wide state (the cache and signing roots are statics, Mono's registry emulation is not
+// thread-safe), so no other test collection may run beside the daemon's.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Welrotec.Tests.Daemon
 {
     [CollectionDefinition("Daemon")]
