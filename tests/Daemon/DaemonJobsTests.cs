@@ -50,11 +50,13 @@ namespace Welrotec.Tests.Daemon
         public void PollLoopLogsInWithTheStoredTokensRunsEachTaskAndPostsItsResult()
         {
             var groups = DaemonFixture.NewTask("get_groups", null, out var groupsId);
-            var unknown = DaemonFixture.NewTask("update_daemon", new { version = "9.0" }, out var unknownId);
+            var update = DaemonFixture.NewTask("update_daemon", new { version = "9.0" }, out var updateId);
+            var unknown = DaemonFixture.NewTask("defragment_disks", null, out _);
 
-            var last = D.Run(groups, unknown);
+            var last = D.Run(groups, update, unknown);
 
             Assert.Equal("success", (string)D.Svm.WaitForResult(groupsId, TimeSpan.Zero)["status"]);
+            Assert.Equal("failed", (string)D.Svm.WaitForResult(updateId, TimeSpan.Zero)["status"]);
             Assert.Equal("failed", (string)last["status"]);
             Assert.Equal("Unknown task type", (string)last["reason"]);
             var stored = new DaemonConfig();
