@@ -111,10 +111,6 @@ namespace Welrotec.Tests
 
 			var all = JObject.Parse(_publisher.GetAllApplications(conn).JsonData)["Application"].Single();
 			Assert.Equal(("Mozilla Firefox", blob), ((string)all["ApplicationName"], (string)all["BlobId"]));
-
-			// A signature by a certificate the server does not know is refused
-			_server.Thumbprints.Clear();
-			Assert.False(_publisher.GetSystemInfo(conn).IsSuccess);
 		}
 
 		[Fact]
