@@ -2,9 +2,11 @@
 // with "-c folder -s setupfile -o outfolder -q". It writes outfolder/<setup name>.intunewin: a zip holding
 // IntuneWinPackage/Contents/IntunePackage.intunewin (the source folder zipped, then AES-256-CBC encrypted; file = HMAC-SHA256
 // over IV+ciphertext (32 bytes) + IV (16) + ciphertext) and IntuneWinPackage/Metadata/detection.xml, the ApplicationInfo
-// that 001's IntuneWinExtractor deserializes. MsiInfo (for an .msi setup) is written with empty values: the MSI database is not read.
+// that 001's IntuneWinExtractor deserializes. MsiInfo (for an .msi setup) is read from the MSI's Property table and summary
+// with Debian's msiinfo (msitools); values it cannot read stay empty.
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -36,10 +38,7 @@ static class Program
 					new XElement("FileName", "IntunePackage.intunewin"),
 					new XElement("SetupFile", Path.GetFileName(setup)),
 					info,
-					string.Equals(Path.GetExtension(setup), ".msi", StringComparison.OrdinalIgnoreCase) ? new XElement("MsiInfo",
-						new[] { "MsiProductCode", "MsiProductVersion", "MsiPackageCode", "MsiUpgradeCode", "MsiExecutionContext", "MsiPublisher" }.Select(n => new XElement(n, "")),
-						new[] { "MsiRequiresLogon", "MsiRequiresReboot", "MsiIsMachineInstall", "MsiIsUserInstall", "MsiIncludesServices", "MsiIncludesODBCDataSource",
-							"MsiContainsSystemRegistryKeys", "MsiContainsSystemFolders" }.Select(n => new XElement(n, false))) : null);
+					string.Equals(Path.GetExtension(setup), ".msi", StringComparison.OrdinalIgnoreCase) ? MsiInfo(setup) : null);
 
 				Directory.CreateDirectory(output);
 				var package = Path.Combine(output, Path.GetFileNameWithoutExtension(setup) + ".intunewin");
@@ -60,6 +59,46 @@ static class Program
 		{
 			Console.Error.WriteLine(e.Message);
 			return 1;
+		}
+	}
+
+	// The MsiInfo element from the MSI's Property table ("msiinfo export") and its package code ("msiinfo suminfo").
+	static XElement MsiInfo(string msi)
+	{
+		var properties = MsiInfoLines("export \"" + msi + "\" Property").Select(l => l.Split('\t')).Where(f => f.Length == 2)
+			.GroupBy(f => f[0]).ToDictionary(g => g.Key, g => g.First()[1]);
+		string Property(string name) => properties.TryGetValue(name, out var value) ? value : "";
+		var revision = MsiInfoLines("suminfo \"" + msi + "\"").FirstOrDefault(l => l.StartsWith("Revision number"));
+		bool machine = Property("ALLUSERS") == "1";
+		return new XElement("MsiInfo",
+			new XElement("MsiProductCode", Property("ProductCode")),
+			new XElement("MsiProductVersion", Property("ProductVersion")),
+			new XElement("MsiPackageCode", revision == null ? "" : revision.Substring(revision.IndexOf(':') + 1).Trim()),
+			new XElement("MsiUpgradeCode", Property("UpgradeCode")),
+			new XElement("MsiExecutionContext", machine ? "System" : "User"),
+			new XElement("MsiRequiresLogon", false),
+			new XElement("MsiRequiresReboot", Property("REBOOT") == "Force"),
+			new XElement("MsiIsMachineInstall", machine),
+			new XElement("MsiIsUserInstall", !machine),
+			new[] { "MsiIncludesServices", "MsiIncludesODBCDataSource", "MsiContainsSystemRegistryKeys", "MsiContainsSystemFolders" }.Select(n => new XElement(n, false)),
+			new XElement("MsiPublisher", Property("Manufacturer")));
+	}
+
+	static string[] MsiInfoLines(string arguments)
+	{
+		try
+		{
+			var start = new ProcessStartInfo("msiinfo", arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+			using (var process = Process.Start(start))
+			{
+				var lines = process.StandardOutput.ReadToEnd().Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+				process.WaitForExit();
+				return process.ExitCode == 0 ? lines : new string[0];
+			}
+		}
+		catch (Exception)
+		{
+			return new string[0];
 		}
 	}
 

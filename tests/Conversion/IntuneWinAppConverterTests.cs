@@ -17,7 +17,7 @@ namespace Welrotec.Tests.Conversion
 		public void ConvertPackage_WritesEncryptedPackageThatDecryptsToTheSourceFolder_AndRenames()
 		{
 			var source = NewFolder();
-			File.WriteAllText(Path.Combine(source, "setup.msi"), "msi bytes");
+			TestMsi.Build(source, "setup.msi");
 			Directory.CreateDirectory(Path.Combine(source, "sub"));
 			File.WriteAllText(Path.Combine(source, "sub", "data.txt"), "additional file");
 			var converter = new IntuneWinAppConverter();
@@ -42,7 +42,8 @@ namespace Welrotec.Tests.Conversion
 				}
 				Assert.Equal("ApplicationInfo", info.Name.LocalName);
 				Assert.Equal("setup.msi", (string)info.Element("SetupFile"));
-				Assert.NotNull(info.Element("MsiInfo"));
+				Assert.Equal(TestMsi.ProductCode, (string)info.Element("MsiInfo").Element("MsiProductCode"));
+				Assert.Equal("1.2.3", (string)info.Element("MsiInfo").Element("MsiProductVersion"));
 				var keys = info.Element("EncryptionInfo");
 				byte[] Key(string name) => Convert.FromBase64String((string)keys.Element(name));
 
