@@ -2,6 +2,7 @@
 // one server per name for the whole process: AdminProxy.GetUpdateServer(name, ...) hands out the same server for the
 // same name (case-insensitive; secure flag and port are not used). A new server holds WSUS's default groups
 // "All Computers" and, below it, "Unassigned Computers" (with WSUS's well-known ids), no computers and no updates.
+// Servers are never dropped, so tests that need an empty server use a name of their own.
 //
 // For tests, the server object (cast IUpdateServer to UpdateServer) also offers:
 //   IComputerTargetGroup CreateComputerTargetGroup(string name[, IComputerTargetGroup parentGroup])
