@@ -49,7 +49,7 @@ namespace Microsoft.Graph
     {
         public string Id { get; set; }
 
-        [JsonProperty("@odata.type")]
+        [JsonProperty("@odata.type", Order = -2)]
         public string ODataType { get; set; }
     }
 
@@ -98,7 +98,7 @@ namespace Microsoft.Graph
     [JsonObject(NamingStrategyType = typeof(CamelCaseNamingStrategy), ItemNullValueHandling = NullValueHandling.Ignore)]
     public class Win32LobAppRule
     {
-        [JsonProperty("@odata.type")]
+        [JsonProperty("@odata.type", Order = -2)]
         public string ODataType { get; set; }
 
         public Win32LobAppRuleType? RuleType { get; set; }
@@ -196,7 +196,7 @@ namespace Microsoft.Graph
     [JsonObject(NamingStrategyType = typeof(CamelCaseNamingStrategy), ItemNullValueHandling = NullValueHandling.Ignore)]
     public class DeviceAndAppManagementAssignmentTarget
     {
-        [JsonProperty("@odata.type")]
+        [JsonProperty("@odata.type", Order = -2)]
         public string ODataType { get; set; }
     }
 
@@ -214,7 +214,7 @@ namespace Microsoft.Graph
     [JsonObject(NamingStrategyType = typeof(CamelCaseNamingStrategy), ItemNullValueHandling = NullValueHandling.Ignore)]
     public class MobileAppAssignmentSettings
     {
-        [JsonProperty("@odata.type")]
+        [JsonProperty("@odata.type", Order = -2)]
         public string ODataType { get; set; }
     }
 
