@@ -97,7 +97,7 @@ namespace Welrotec.IntuneWinPublish.Converter
 
         private Win32LobAppRestartBehavior GetRestartValue(long[] deviceRestart)
         {
-            return deviceRestart.FirstOrDefault().Equals(DeviceRestartValue) ? Win32LobAppRestartBehavior.Force : Win32LobAppRestartBehavior.Suppress;
+            return deviceRestart.Contains(DeviceRestartValue) ? Win32LobAppRestartBehavior.Force : Win32LobAppRestartBehavior.Suppress;
         }
 
         internal string GetPathVariable(int pathKey)
