@@ -29,8 +29,12 @@ namespace Welrotec.IntuneWinPublish.Converter
         [JsonProperty("vendor_name")]
         public string Publisher { get; set; }
 
-        [JsonProperty("secunia_custom_naming", NullValueHandling = NullValueHandling.Ignore)]
+        // "1" when the task asks for custom naming (the SVM sends it as a boolean or 0/1, as 005 reads it).
+        [JsonIgnore]
         public string GalmevikCustomNaming { get; set; } = string.Empty;
+
+        [JsonProperty("secunia_custom_naming", NullValueHandling = NullValueHandling.Ignore)]
+        private bool CustomNaming { get => GalmevikCustomNaming == "1"; set => GalmevikCustomNaming = value ? "1" : "0"; }
 
         [JsonProperty("special_handlers", NullValueHandling = NullValueHandling.Ignore)]
         public long[] DeviceRestart { get; set; } = new long[0];
