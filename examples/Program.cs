@@ -1,4 +1,4 @@
-// Runs one example: "reporting" (007 data classes).
+// Runs one example: "reporting" (007 data classes) or "groups" (006 group list).
 using System;
 
 static class Program
@@ -8,7 +8,8 @@ static class Program
         switch (args.Length > 0 ? args[0] : "")
         {
             case "reporting": Reporting.Run(); break;
-            default: Console.WriteLine("usage: Examples.exe reporting"); break;
+            case "groups": Groups.Run(); break;
+            default: Console.WriteLine("usage: Examples.exe reporting|groups"); break;
         }
     }
 }
