@@ -30,7 +30,7 @@ namespace Welrotec.SVM.Patch.UI.Intune
 
                 IGraphServiceGroupsCollectionPage result = AsyncExecutor.RunSync(() => client.Groups.Request().GetAsync());
 
-                if (result != null && result.Count > 0)
+                while (result != null && result.Count > 0)
                 {
                     foreach (Group group in result)
                     {
@@ -40,6 +40,7 @@ namespace Welrotec.SVM.Patch.UI.Intune
                             Id = group.Id,
                         });
                     }
+                    result = result.NextPageRequest == null ? null : AsyncExecutor.RunSync(() => result.NextPageRequest.GetAsync());
                 }
             }
             catch (Exception)
