@@ -16,13 +16,18 @@ namespace Welrotec.Tests.Intune
 	{
 		static string Task(string data) => "{\"task_id\":\"4711\",\"task_type\":\"publish_package\",\"data\":{" + data + "}}";
 
-		static (PublishAppResponse response, StoredApp app) Publish(string name, string task, string setupFile, byte[] setup, string category, List<string> groups)
+		static string Exe(string folder, byte[] content)
 		{
-			var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
-			var source = Path.Combine(folder, setupFile);
-			File.WriteAllBytes(source, setup);
+			var path = Path.Combine(folder, "setup.exe");
+			File.WriteAllBytes(path, content);
+			return path;
+		}
 
-			var response = new IntunePublishClient(Cloud.Data(category, groups)).PublishPackage(task, source, Path.GetExtension(setupFile));
+		static (PublishAppResponse response, StoredApp app) Publish(string name, string task, Func<string, string> writeSource, string category, List<string> groups)
+		{
+			var source = writeSource(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName);
+
+			var response = new IntunePublishClient(Cloud.Data(category, groups)).PublishPackage(task, source, Path.GetExtension(source));
 
 			return (response, Cloud.StandIn.Apps.Values.SingleOrDefault(a => (string)a.Json["displayName"] == name));
 		}
@@ -41,7 +46,7 @@ namespace Welrotec.Tests.Intune
 			var (response, app) = Publish(name, Task($"\"package_name\":\"{name}\",\"filename\":\"app.msi\",\"package_arguments\":\"/norestart\",\"vendor_name\":\"Vendor Inc\"," +
 				"\"vpm_id\":\"vpm-9\",\"product_id\":\"55\",\"patched_version\":\"1.2.0.0\",\"minimum_version\":\"1.0.0.0\",\"architecture\":\"only64\",\"special_handlers\":[3]," +
 				$"\"product_code\":\"{{6F1D5A22-0000-4000-8000-000000000001}}\",\"package_id\":\"{Guid.NewGuid()}\",\"package_paths\":[{{\"csidls\":[38],\"path_data\":\"\\\\Vendor\\\\app.exe\"}}]"),
-				"app.msi", Encoding.ASCII.GetBytes("msi database"), category, groups);
+				folder => TestMsi.Build(folder, "app.msi"), category, groups);
 
 			Assert.True(response.Success, response.ErrorMessage);
 			Assert.Equal(app.Id, response.ApplicationId);
@@ -51,7 +56,8 @@ namespace Welrotec.Tests.Intune
 			Assert.Equal("x64", (string)json["applicableArchitectures"]);
 			Assert.Equal("1607", (string)json["minimumSupportedWindowsRelease"]);
 			Assert.Equal("force", (string)json["installExperience"]["deviceRestartBehavior"]);
-			Assert.Equal("perMachine", (string)json["msiInformation"]["packageType"]);
+			Assert.Equal($"msiexec /x \"{TestMsi.ProductCode}\" /q", (string)json["uninstallCommandLine"]);
+			Assert.Equal($"{TestMsi.ProductCode} 1.2.3 perMachine", $"{json["msiInformation"]["productCode"]} {json["msiInformation"]["productVersion"]} {json["msiInformation"]["packageType"]}");
 			Assert.Equal(new[] { "0:success", "1707:success", "3010:softReboot", "1641:hardReboot", "1618:retry" },
 				json["returnCodes"].Select(c => $"{c["returnCode"]}:{c["type"]}"));
 			Assert.Empty(Rules(app, "win32LobAppRegistryRule"));
@@ -82,7 +88,7 @@ namespace Welrotec.Tests.Intune
 
 			var (response, app) = Publish(name, Task($"\"package_name\":\"{name}\",\"filename\":\"setup.exe\",\"package_arguments\":\"/S\",\"vendor_name\":\"Vendor Inc\"," +
 				$"\"secunia_custom_naming\":\"1\",\"patched_version\":\"2.0\",\"architecture\":\"both32and64\",\"package_id\":\"{packageId}\""),
-				"setup.exe", setup, category.ToUpperInvariant(), null);
+				folder => Exe(folder, setup), category.ToUpperInvariant(), null);
 
 			Assert.True(response.Success, response.ErrorMessage);
 			Assert.Equal(app.Id, response.ApplicationId);
@@ -108,8 +114,8 @@ namespace Welrotec.Tests.Intune
 			Cloud.StandIn.Refuse = (method, path) => path.EndsWith("/commit");
 			try
 			{
-				var (response, app) = Publish(name, Task($"\"package_name\":\"{name}\",\"filename\":\"app.msi\",\"vendor_name\":\"Vendor Inc\",\"vpm_id\":\"vpm-1\",\"package_id\":\"{Guid.NewGuid()}\""),
-					"app.msi", Encoding.ASCII.GetBytes("msi database"), null, null);
+				var (response, app) = Publish(name, Task($"\"package_name\":\"{name}\",\"filename\":\"setup.exe\",\"vendor_name\":\"Vendor Inc\",\"vpm_id\":\"vpm-1\",\"package_id\":\"{Guid.NewGuid()}\""),
+					folder => Exe(folder, Encoding.ASCII.GetBytes("setup")), null, null);
 
 				Assert.False(response.Success);
 				Assert.Contains("refuse POST", response.ErrorMessage);
