@@ -87,7 +87,7 @@ namespace Welrotec.Tests.Intune
 			new Random(7).NextBytes(setup);
 
 			var (response, app) = Publish(name, Task($"\"package_name\":\"{name}\",\"filename\":\"setup.exe\",\"package_arguments\":\"/S\",\"vendor_name\":\"Vendor Inc\"," +
-				$"\"secunia_custom_naming\":\"1\",\"patched_version\":\"2.0\",\"architecture\":\"both32and64\",\"package_id\":\"{packageId}\""),
+				$"\"secunia_custom_naming\":true,\"patched_version\":\"2.0\",\"architecture\":\"both32and64\",\"package_id\":\"{packageId}\""),
 				folder => Exe(folder, setup), category.ToUpperInvariant(), null);
 
 			Assert.True(response.Success, response.ErrorMessage);
