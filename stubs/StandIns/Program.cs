@@ -27,7 +27,7 @@ static class Program
 			}
 			var account = Guid.NewGuid().ToString("N");
 			svm.AddAccountToken(account);
-			Console.WriteLine("SVM server stand-in: " + svm.Url);
+			Console.WriteLine("SVM server stand-in: " + svm.Url + " (account token " + account + ")");
 			key.SetValue("SvmServer", svm.Url.ToString());
 			key.SetValue("AccountAuthToken", account);
 			key.SetValue("SvmToken", "standin"); // the uid of the SVM URLs; the daemon logs in again on 401 only when it is set
