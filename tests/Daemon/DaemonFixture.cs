@@ -107,6 +107,7 @@ namespace Welrotec.Tests.Daemon
             Service.Halt();
             Svm.Dispose();
             Files.Dispose();
+            Directory.Delete(Root, true);
         }
     }
 
