@@ -176,7 +176,7 @@ namespace Welrotec.SVM.Patch.Daemon
 					}
 				}
 			}
-			catch (Exception ex)
+			catch (Exception ex) when (!(ex is WorkExecutionException))
 			{
 				throw new WorkExecutionException("Error parsing data of applications obtained from Workspace ONE. " + ex.Message);
 			}

@@ -14,7 +14,7 @@ namespace Welrotec.Tests
 
 			Assert.Equal("7-Zip", app.ApplicationName);
 			Assert.Equal("6f1c2b7e-4a0d-4c55-9a43-0b8f1d2e3c4a", app.ApplicationUniqueId);
-			Assert.Equal("{23170F69-40C1-2702-0000-000004000000}", app.BundleId);
+			Assert.Equal("welrotec-svm-vpm-1017", app.BundleId);
 			Assert.Equal("{23170F69-40C1-2702-2301-000001000000}", app.BuildVersion);
 			Assert.Equal("23.1.0.0", app.AppVersion);
 			Assert.Equal(3, app.Criticality);
