@@ -61,8 +61,8 @@ namespace Welrotec.SVM.Patch.Daemon
 		/// <summary>
 		/// Receive data of host WS1 server
 		/// </summary>
-		private static IWorkSpaceOneConnectionData _connectionData = null;
-		private static IWorkSpaceOneConnectionData getConnectionData(IDaemonConfig config)
+		private IWorkSpaceOneConnectionData _connectionData = null;
+		private IWorkSpaceOneConnectionData getConnectionData(IDaemonConfig config)
 		{
 			if (_connectionData == null)
 			{

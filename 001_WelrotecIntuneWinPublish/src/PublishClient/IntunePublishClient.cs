@@ -11,6 +11,8 @@ namespace Welrotec.IntuneWinPublish.PublishClient
 
         private readonly IntuneDeploymentData _intuneDeploymentData;
 
+        private readonly AuthResponse _authResponse;
+
         public IntunePublishClient(IntuneDeploymentData intuneDeploymentData)
         {
             var context = new GraphApiAuthContext(intuneDeploymentData);
@@ -20,6 +22,7 @@ namespace Welrotec.IntuneWinPublish.PublishClient
             var accessTokenResponse = AsyncExecutor.RunSync(() =>
                     authClient.GetAccessTokenAsync(context)).Cast<AuthResponse>();
 
+            _authResponse = accessTokenResponse;
             _client = new GraphApiClient(accessTokenResponse?.AuthToken, new MessageContext(WriteLog));
 
             _intuneDeploymentData = intuneDeploymentData;
@@ -27,6 +30,9 @@ namespace Welrotec.IntuneWinPublish.PublishClient
 
         public PublishAppResponse PublishPackage(string svmJsonData, string sourceFile, string extension)
         {
+            if (_authResponse?.Success == false)
+                return PublishAppResponse.ErrorResponse(_authResponse.ErrorMessage);
+
             var intuneJsonBuilder = new IntuneJsonBuilder(svmJsonData);
 
             var mobileApp = intuneJsonBuilder.GetIntuneJson(sourceFile, extension);
