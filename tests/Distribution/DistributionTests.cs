@@ -14,9 +14,6 @@ using Welrotec.Tests.Intune;
 using Ws1;
 using Xunit;
 
-// The daemon's configuration lives in the process-wide registry: collections that save it must not run side by side.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace Welrotec.Tests.Distribution
 {
 	/// <summary> The SVM, Workspace ONE and file stand-ins; the registry configuration as it was before, restored at the end </summary>
