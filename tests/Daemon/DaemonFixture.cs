@@ -105,9 +105,12 @@ namespace Welrotec.Tests.Daemon
         public void Dispose()
         {
             Service.Halt();
+            Thread.Sleep(2000); // the stopped service's last poll still saves its config: let it end before the SVM stand-in goes
             Svm.Dispose();
             Files.Dispose();
-            Directory.Delete(Root, true);
+            foreach (var dir in Directory.GetDirectories(Root))
+                if (Path.GetFileName(dir) != "registry") // Mono's registry stays where the process first found it
+                    Directory.Delete(dir, true);
         }
     }
 
