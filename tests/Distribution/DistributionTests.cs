@@ -204,13 +204,21 @@ namespace Welrotec.Tests.Distribution
 		public async Task Ws1_CertificateAuthenticationSignsWithTheCertificateOfTheMachineStore()
 		{
 			var dir = Directory.CreateDirectory(Path.Combine(F.Root, "cert-" + Guid.NewGuid().ToString("N"))).FullName;
-			DaemonFixture.Exec("openssl", $"req -x509 -newkey rsa:2048 -nodes -keyout {dir}/k.pem -out {dir}/c.pem -days 2 -subj /CN=svm-ws1");
-			DaemonFixture.Exec("openssl", $"pkcs12 -export -in {dir}/c.pem -inkey {dir}/k.pem -out {dir}/c.pfx -passout pass:x -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1");
-			var cert = new X509Certificate2($"{dir}/c.pfx", "x");
 			var keypairs = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), ".mono", "keypairs");
 			var keys = Directory.Exists(keypairs) ? Directory.GetFiles(keypairs) : new string[0];
-			// Mono's X509Store.Add keeps no private key; its certmgr imports the PKCS#12 key with the certificate
-			DaemonFixture.Exec("certmgr", $"-add -c -m -p x My {dir}/c.pfx");
+			X509Certificate2 cert = null;
+			do
+			{
+				if (cert != null)
+					RemoveFromMachineStore(cert);
+				DaemonFixture.Exec("openssl", $"req -x509 -newkey rsa:2048 -nodes -keyout {dir}/k.pem -out {dir}/c.pem -days 2 -subj /CN=svm-ws1");
+				DaemonFixture.Exec("openssl", $"pkcs12 -export -in {dir}/c.pem -inkey {dir}/k.pem -out {dir}/c.pfx -passout pass:x -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1");
+				cert = new X509Certificate2($"{dir}/c.pfx", "x");
+				// Mono's X509Store.Add keeps no private key; its certmgr imports the PKCS#12 key with the certificate
+				DaemonFixture.Exec("certmgr", $"-add -c -m -p x My {dir}/c.pfx");
+			}
+			// Mono's BTLS certificates lose a stored key whose private exponent is a byte shorter than the modulus (about one key in 25): make another
+			while (!DaemonConfigUtility.FindCertificate(cert.Thumbprint).HasPrivateKey);
 			using (var server = new Ws1Server(F.Ws1.TenantCode)) // knows no Basic account
 			{
 				server.OrganizationGroups.AddRange(F.Ws1.OrganizationGroups);
@@ -225,14 +233,19 @@ namespace Welrotec.Tests.Distribution
 				}
 				finally
 				{
-					using (var store = new X509Store(StoreName.My, StoreLocation.LocalMachine))
-					{
-						store.Open(OpenFlags.ReadWrite);
-						store.Remove(cert);
-					}
+					RemoveFromMachineStore(cert);
 					foreach (var key in Directory.GetFiles(keypairs).Except(keys))
 						File.Delete(key);
 				}
+			}
+		}
+
+		static void RemoveFromMachineStore(X509Certificate2 cert)
+		{
+			using (var store = new X509Store(StoreName.My, StoreLocation.LocalMachine))
+			{
+				store.Open(OpenFlags.ReadWrite);
+				store.Remove(cert);
 			}
 		}
 
