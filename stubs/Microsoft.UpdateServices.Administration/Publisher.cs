@@ -1,8 +1,9 @@
 // Stand-in for the WSUS administration API's publisher (IUpdateServer.GetPublisher). Publishing reads the SDP file back,
 // takes each installable item's file from the source folder (PublishPackage) or from the signed cabinet
-// (PublishSignedPackage), and adds the update, source Other, to the server's in-memory state, raising ProgressHandler
+// (PublishSignedPackage), and adds the update, source Other, to the server's saved state, raising ProgressHandler
 // events on the way. A missing file fails the publish (FileNotFoundException), as does an update id already published.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Microsoft.Deployment.Compression.Cab;
@@ -35,7 +36,7 @@ namespace Microsoft.UpdateServices.Administration
                     throw new FileNotFoundException(string.Format("{0} not found in {1}", files[i], sourcePath), files[i]);
                 }
             }
-            Publish(new Update(_server, package, files, false));
+            Publish(package, files, false);
         }
 
         public void PublishPackage(string sourcePath, string additionalSourcePath, string packageDirectoryName, bool dualSign, string httpTimeStamp)
@@ -54,7 +55,7 @@ namespace Microsoft.UpdateServices.Administration
                 throw new FileNotFoundException(string.Format("{0} not found in {1}", missing, sourceCabFile), missing);
             }
             Progress(PublishingProcessProgressStep.ExpandCab, sourceCabFile, 1, 1);
-            Publish(new Update(_server, package, files, true));
+            Publish(package, files, true);
         }
 
         private SoftwareDistributionPackage ReadPackage()
@@ -69,11 +70,13 @@ namespace Microsoft.UpdateServices.Administration
             return package;
         }
 
-        private void Publish(Update update)
+        private void Publish(SoftwareDistributionPackage package, List<string> files, bool signed)
         {
-            Progress(PublishingProcessProgressStep.PublishPackage, update.Title, 0, 1);
+            var update = new UpdateRecord { Package = package, PublishedSigned = signed };
+            update.ContentFiles.AddRange(files);
+            Progress(PublishingProcessProgressStep.PublishPackage, package.Title, 0, 1);
             _server.Add(update);
-            Progress(PublishingProcessProgressStep.PublishPackage, update.Title, 1, 1);
+            Progress(PublishingProcessProgressStep.PublishPackage, package.Title, 1, 1);
         }
 
         private void Progress(PublishingProcessProgressStep step, string info, long current, long upperBound)

@@ -1,30 +1,39 @@
-// Stand-in for a WSUS server reached through Microsoft.UpdateServices.Administration.AdminProxy. The state lives in memory,
-// one server per name for the whole process: AdminProxy.GetUpdateServer(name, ...) hands out the same server for the
-// same name (case-insensitive; secure flag and port are not used). A new server holds WSUS's default groups
-// "All Computers" and, below it, "Unassigned Computers" (with WSUS's well-known ids), no computers and no updates.
-// Servers are never dropped, so tests that need an empty server use a name of their own.
+// Stand-in for a WSUS server reached through Microsoft.UpdateServices.Administration.AdminProxy. Each server keeps its
+// state in one XML file, <root>/<server name>.xml (ServerState.cs), where root is the folder that the environment
+// variable WSUS_STANDIN_ROOT names (default: wsus-standin under the temp folder), so that every process that connects to
+// a server name (the daemon, its command line, StandIns, tests) sees the same server, as with a real WSUS. Every call
+// reads the file again when it changed, and every change is saved (written to a new file, then renamed over the old one)
+// before the call returns. Server names are case-insensitive; secure flag and port are not used. A server without a file
+// starts with a new server id and WSUS's default groups "All Computers" and, below it, "Unassigned Computers" (with
+// WSUS's well-known ids), no computers and no updates.
 //
-// For tests, the server object (cast IUpdateServer to UpdateServer) also offers:
+// What a WSUS administrator and the client computers would do (StandIns, tests): cast IUpdateServer to UpdateServer:
 //   IComputerTargetGroup CreateComputerTargetGroup(string name[, IComputerTargetGroup parentGroup])
 //       a new group below All Computers (or below parentGroup);
 //   ComputerTarget AddComputerTarget(string fullDomainName, string ipAddress, params IComputerTargetGroup[] groups)
 //       a computer in those groups (in Unassigned Computers when none is given); every computer is in All Computers.
 //       ComputerTarget.SetUpdateInstallationState(updateId, state) records what the computer reported for an update
-//       (updates it reported nothing for count as Unknown); its sync/report times and LastSyncResult are settable.
-//   GetConfiguration().LocalPublishingMaxCabSize can be set (default 384 MB).
+//       (updates it reported nothing for count as Unknown).
+//   GetConfiguration().LocalPublishingMaxCabSize can be set (default 384 MB; kept in the process only).
 // Published updates: GetUpdate(...) returns an Update whose Package is the SoftwareDistributionPackage read back from the
 // published SDP file, with ContentFiles (the installable files taken from the source folder or the signed cabinet) and
 // PublishedSigned. new SoftwareDistributionPackage(path) reads any SDP file the daemon saved or ExportPackageMetadata wrote.
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.IO;
 using System.Linq;
 using System.Net;
+using System.Xml;
+using System.Xml.Serialization;
 
 namespace Microsoft.UpdateServices.Administration
 {
     public class AdminProxy
     {
+        /// <summary> Environment variable naming the folder of the servers' state files </summary>
+        public const string RootVariable = "WSUS_STANDIN_ROOT";
+
         private static readonly Dictionary<string, UpdateServer> Servers = new Dictionary<string, UpdateServer>(StringComparer.OrdinalIgnoreCase);
 
         public static IUpdateServer GetUpdateServer(string serverName, bool useSecureConnection)
@@ -38,7 +47,8 @@ namespace Microsoft.UpdateServices.Administration
             {
                 if (!Servers.TryGetValue(serverName, out var server))
                 {
-                    server = new UpdateServer(serverName);
+                    var root = Environment.GetEnvironmentVariable(RootVariable) ?? Path.Combine(Path.GetTempPath(), "wsus-standin");
+                    server = new UpdateServer(serverName, Path.Combine(root, serverName.ToLowerInvariant() + ".xml"));
                     Servers.Add(serverName, server);
                 }
                 return server;
@@ -50,19 +60,19 @@ namespace Microsoft.UpdateServices.Administration
     {
         private static readonly Guid AllComputersId = new Guid("a0a08746-4dbe-4a37-9adf-9e7652c0b421");
         private static readonly Guid UnassignedComputersId = new Guid("b73ca6ed-5727-47f3-84de-015e03f6a88a");
+        private static readonly XmlSerializer Serializer = new XmlSerializer(typeof(ServerState));
 
-        internal readonly object Sync = new object();
-        internal readonly List<ComputerTargetGroup> Groups = new List<ComputerTargetGroup>();
-        internal readonly List<ComputerTarget> Computers = new List<ComputerTarget>();
-        internal readonly List<Update> Updates = new List<Update>();
-        private readonly Configuration _configuration = new Configuration();
+        private readonly object _sync = new object();
+        private readonly string _file;
+        private readonly Configuration _configuration;
+        private ServerState _state;
+        private string _saved;
 
-        internal UpdateServer(string name)
+        internal UpdateServer(string name, string file)
         {
             Name = name;
-            var all = new ComputerTargetGroup(this, AllComputersId, "All Computers", null);
-            Groups.Add(all);
-            Groups.Add(new ComputerTargetGroup(this, UnassignedComputersId, "Unassigned Computers", all));
+            _file = file;
+            _configuration = new Configuration(this);
         }
 
         public string Name { get; }
@@ -73,96 +83,166 @@ namespace Microsoft.UpdateServices.Administration
 
         public ComputerTargetGroupCollection GetComputerTargetGroups()
         {
-            lock (Sync) return new ComputerTargetGroupCollection(Groups);
+            return new ComputerTargetGroupCollection(Read(s => s.Groups.Select(g => new ComputerTargetGroup(this, g)).ToList()));
         }
 
         public IComputerTargetGroup GetComputerTargetGroup(Guid id)
         {
-            lock (Sync)
-            {
-                return Groups.FirstOrDefault(g => g.Id == id)
-                    ?? throw new WsusObjectNotFoundException(string.Format("Computer target group {0} not found on {1}", id, Name));
-            }
+            return Read(s => s.Groups.Where(g => g.Id == id).Select(g => new ComputerTargetGroup(this, g)).FirstOrDefault())
+                ?? throw new WsusObjectNotFoundException(string.Format("Computer target group {0} not found on {1}", id, Name));
         }
 
         public ComputerTargetCollection GetComputerTargets(ComputerTargetScope searchScope)
         {
-            lock (Sync) return new ComputerTargetCollection(Computers);
+            return new ComputerTargetCollection(Read(s => s.Computers.Select(c => new ComputerTarget(this, c)).ToList()));
         }
 
-        public int GetComputerTargetCount()
-        {
-            lock (Sync) return Computers.Count;
-        }
+        public int GetComputerTargetCount() => Read(s => s.Computers.Count);
 
         public UpdateCollection GetUpdates() => GetUpdates(new UpdateScope());
 
-        public UpdateCollection GetUpdates(UpdateScope searchScope) => new UpdateCollection(UpdatesIn(searchScope));
-
-        /// <summary> Every update here was published locally, so its source is Other. </summary>
-        internal List<Update> UpdatesIn(UpdateScope scope)
+        public UpdateCollection GetUpdates(UpdateScope searchScope)
         {
-            lock (Sync) return (scope.UpdateSources & UpdateSources.Other) != 0 ? Updates.ToList() : new List<Update>();
+            return new UpdateCollection(Read(s => UpdatesIn(s, searchScope).Select(u => new Update(this, u)).ToList()));
         }
 
+        /// <summary> Every update here was published locally, so its source is Other. </summary>
+        internal static IEnumerable<UpdateRecord> UpdatesIn(ServerState state, UpdateScope scope)
+        {
+            return (scope.UpdateSources & UpdateSources.Other) != 0 ? state.Updates : Enumerable.Empty<UpdateRecord>();
+        }
+
+        /// <summary> Every update has revision 1; revision 0 stands for the latest. </summary>
         public IUpdate GetUpdate(UpdateRevisionId id)
         {
-            lock (Sync)
-            {
-                return Updates.FirstOrDefault(u => u.Id.UpdateId == id.UpdateId && (id.RevisionNumber == 0 || u.Id.RevisionNumber == id.RevisionNumber))
-                    ?? throw new WsusObjectNotFoundException(string.Format("Update {0} not found on {1}", id, Name));
-            }
+            return Read(s => s.Updates.Where(u => u.Package.PackageId == id.UpdateId && id.RevisionNumber <= 1).Select(u => new Update(this, u)).FirstOrDefault())
+                ?? throw new WsusObjectNotFoundException(string.Format("Update {0} not found on {1}", id, Name));
         }
 
         public void DeleteUpdate(Guid id)
         {
-            lock (Sync)
+            Change(s =>
             {
-                if (Updates.RemoveAll(u => u.Id.UpdateId == id) == 0)
+                if (s.Updates.RemoveAll(u => u.Package.PackageId == id) == 0)
                 {
                     throw new WsusObjectNotFoundException(string.Format("Update {0} not found on {1}", id, Name));
                 }
-            }
+            });
         }
 
         public IPublisher GetPublisher(string sdpFile, bool signCertWithoutTimeStamp) => new Publisher(this, sdpFile);
 
-        internal void Add(Update update)
+        internal void Add(UpdateRecord update)
         {
-            lock (Sync)
+            Change(s =>
             {
-                if (Updates.Any(u => u.Id.UpdateId == update.Id.UpdateId))
+                if (s.Updates.Any(u => u.Package.PackageId == update.Package.PackageId))
                 {
-                    throw new InvalidOperationException(string.Format("Update {0} is already published on {1}", update.Id.UpdateId, Name));
+                    throw new InvalidOperationException(string.Format("Update {0} is already published on {1}", update.Package.PackageId, Name));
                 }
-                Updates.Add(update);
-            }
+                s.Updates.Add(update);
+            });
         }
 
         public IComputerTargetGroup CreateComputerTargetGroup(string name) => CreateComputerTargetGroup(name, GetComputerTargetGroup(AllComputersId));
 
         public IComputerTargetGroup CreateComputerTargetGroup(string name, IComputerTargetGroup parentGroup)
         {
-            lock (Sync)
-            {
-                var group = new ComputerTargetGroup(this, Guid.NewGuid(), name, (ComputerTargetGroup)parentGroup);
-                Groups.Add(group);
-                return group;
-            }
+            var group = new GroupRecord { Id = Guid.NewGuid(), Name = name, ParentId = parentGroup.Id };
+            Change(s => s.Groups.Add(group));
+            return new ComputerTargetGroup(this, group);
         }
 
         public ComputerTarget AddComputerTarget(string fullDomainName, string ipAddress, params IComputerTargetGroup[] groups)
         {
-            var groupIds = new List<Guid> { AllComputersId };
-            groupIds.AddRange(groups.Length > 0 ? groups.Select(g => g.Id) : new[] { UnassignedComputersId });
-            var computer = new ComputerTarget(this, fullDomainName, IPAddress.Parse(ipAddress), groupIds);
-            lock (Sync) Computers.Add(computer);
-            return computer;
+            var computer = new ComputerRecord { Id = Guid.NewGuid().ToString(), FullDomainName = fullDomainName, IPAddress = IPAddress.Parse(ipAddress).ToString() };
+            computer.GroupIds.Add(AllComputersId);
+            computer.GroupIds.AddRange(groups.Length > 0 ? groups.Select(g => g.Id) : new[] { UnassignedComputersId });
+            Change(s => s.Computers.Add(computer));
+            return new ComputerTarget(this, computer);
+        }
+
+        /// <summary> Runs read on the latest saved state </summary>
+        internal T Read<T>(Func<ServerState, T> read)
+        {
+            lock (_sync)
+            {
+                Load();
+                return read(_state);
+            }
+        }
+
+        /// <summary> Runs change on the latest saved state and saves it before returning </summary>
+        internal void Change(Action<ServerState> change)
+        {
+            lock (_sync)
+            {
+                Load();
+                try
+                {
+                    change(_state);
+                    Save();
+                }
+                catch
+                {
+                    _saved = null; // a failed change is dropped: the next call reads the file again
+                    throw;
+                }
+            }
+        }
+
+        private void Load()
+        {
+            if (!File.Exists(_file))
+            {
+                _state = new ServerState { ServerId = Guid.NewGuid() };
+                _state.Groups.Add(new GroupRecord { Id = AllComputersId, Name = "All Computers" });
+                _state.Groups.Add(new GroupRecord { Id = UnassignedComputersId, Name = "Unassigned Computers", ParentId = AllComputersId });
+                Save();
+                return;
+            }
+            var text = File.ReadAllText(_file);
+            if (text != _saved)
+            {
+                using (var reader = new StringReader(text))
+                {
+                    _state = (ServerState)Serializer.Deserialize(reader);
+                }
+                _saved = text;
+            }
+        }
+
+        private void Save()
+        {
+            var text = new StringWriter();
+            using (var writer = XmlWriter.Create(text, new XmlWriterSettings { Indent = true, OmitXmlDeclaration = true }))
+            {
+                Serializer.Serialize(writer, _state);
+            }
+            Directory.CreateDirectory(Path.GetDirectoryName(_file));
+            var temp = _file + "." + Guid.NewGuid().ToString("N");
+            File.WriteAllText(temp, text.ToString());
+            if (File.Exists(_file))
+            {
+                File.Replace(temp, _file, null);
+            }
+            else
+            {
+                File.Move(temp, _file);
+            }
+            _saved = text.ToString();
         }
 
         private class Configuration : IUpdateServerConfiguration
         {
-            public Guid ServerId { get; } = Guid.NewGuid();
+            private readonly UpdateServer _server;
+
+            public Configuration(UpdateServer server)
+            {
+                _server = server;
+            }
+
+            public Guid ServerId => _server.Read(s => s.ServerId);
             public int LocalPublishingMaxCabSize { get; set; } = 384;
         }
     }
@@ -170,71 +250,76 @@ namespace Microsoft.UpdateServices.Administration
     public class ComputerTargetGroup : IComputerTargetGroup
     {
         private readonly UpdateServer _server;
-        private readonly ComputerTargetGroup _parent;
+        private readonly Guid _parentId;
 
-        internal ComputerTargetGroup(UpdateServer server, Guid id, string name, ComputerTargetGroup parent)
+        internal ComputerTargetGroup(UpdateServer server, GroupRecord record)
         {
             _server = server;
-            Id = id;
-            Name = name;
-            _parent = parent;
+            Id = record.Id;
+            Name = record.Name;
+            _parentId = record.ParentId;
         }
 
         public Guid Id { get; }
         public string Name { get; }
 
-        public ComputerTargetCollection GetComputerTargets() => new ComputerTargetCollection(Members());
+        public ComputerTargetCollection GetComputerTargets()
+        {
+            return new ComputerTargetCollection(_server.Read(s => s.Computers.Where(c => c.GroupIds.Contains(Id)).Select(c => new ComputerTarget(_server, c)).ToList()));
+        }
 
         public IComputerTargetGroup GetParentTargetGroup()
         {
-            return _parent ?? throw new InvalidOperationException(Name + " has no parent group");
-        }
-
-        internal List<ComputerTarget> Members()
-        {
-            lock (_server.Sync) return _server.Computers.Where(c => c.ComputerTargetGroupIds.Contains(Id)).ToList();
+            return _parentId != Guid.Empty ? _server.GetComputerTargetGroup(_parentId) : throw new InvalidOperationException(Name + " has no parent group");
         }
     }
 
     public class ComputerTarget : IComputerTarget
     {
         private readonly UpdateServer _server;
-        private readonly Dictionary<Guid, UpdateInstallationState> _states = new Dictionary<Guid, UpdateInstallationState>();
 
-        internal ComputerTarget(UpdateServer server, string fullDomainName, IPAddress ipAddress, List<Guid> groupIds)
+        internal ComputerTarget(UpdateServer server, ComputerRecord record)
         {
             _server = server;
-            Id = Guid.NewGuid().ToString();
-            FullDomainName = fullDomainName;
-            IPAddress = ipAddress;
-            ComputerTargetGroupIds = groupIds;
+            Id = record.Id;
+            FullDomainName = record.FullDomainName;
+            IPAddress = IPAddress.Parse(record.IPAddress);
+            ComputerTargetGroupIds = record.GroupIds.ToList();
         }
 
         public string Id { get; }
         public string FullDomainName { get; }
         public IPAddress IPAddress { get; }
-        public DateTime LastReportedInventoryTime { get; set; }
-        public DateTime LastReportedStatusTime { get; set; }
-        public SynchronizationResult LastSyncResult { get; set; }
-        public DateTime LastSyncTime { get; set; }
+        public DateTime LastReportedInventoryTime { get; }
+        public DateTime LastReportedStatusTime { get; }
+        public SynchronizationResult LastSyncResult { get; }
+        public DateTime LastSyncTime { get; }
         public List<Guid> ComputerTargetGroupIds { get; }
 
         public void SetUpdateInstallationState(Guid updateId, UpdateInstallationState state)
         {
-            lock (_server.Sync) _states[updateId] = state;
+            _server.Change(s =>
+            {
+                var states = s.Computers.Single(c => c.Id == Id).States;
+                states.RemoveAll(r => r.UpdateId == updateId);
+                states.Add(new InstallationRecord { UpdateId = updateId, State = state });
+            });
         }
 
-        internal UpdateInstallationState StateOf(Guid updateId)
+        internal static UpdateInstallationState StateOf(ComputerRecord computer, Guid updateId)
         {
-            lock (_server.Sync) return _states.TryGetValue(updateId, out var state) ? state : UpdateInstallationState.Unknown;
+            return computer.States.Where(r => r.UpdateId == updateId).Select(r => r.State).DefaultIfEmpty(UpdateInstallationState.Unknown).First();
         }
 
         public UpdateInstallationInfoCollection GetUpdateInstallationInfoPerUpdate() => GetUpdateInstallationInfoPerUpdate(new UpdateScope());
 
         public UpdateInstallationInfoCollection GetUpdateInstallationInfoPerUpdate(UpdateScope updateScope)
         {
-            return new UpdateInstallationInfoCollection(_server.UpdatesIn(updateScope)
-                .Select(u => new InstallationInfo(u.Id.UpdateId, StateOf(u.Id.UpdateId))));
+            return new UpdateInstallationInfoCollection(_server.Read(s =>
+            {
+                var computer = s.Computers.Single(c => c.Id == Id);
+                return UpdateServer.UpdatesIn(s, updateScope).Select(u => new InstallationInfo(u.Package.PackageId, StateOf(computer, u.Package.PackageId))).ToList();
+            }));
         }
 
         private class InstallationInfo : IUpdateInstallationInfo
@@ -253,15 +338,14 @@ namespace Microsoft.UpdateServices.Administration
     public class Update : IUpdate
     {
         private readonly UpdateServer _server;
-        private readonly List<Approval> _approvals = new List<Approval>();
 
-        internal Update(UpdateServer server, SoftwareDistributionPackage package, IList<string> contentFiles, bool publishedSigned)
+        internal Update(UpdateServer server, UpdateRecord record)
         {
             _server = server;
-            Package = package;
-            ContentFiles = contentFiles;
-            PublishedSigned = publishedSigned;
-            Id = new UpdateRevisionId(package.PackageId, 1);
+            Package = record.Package;
+            ContentFiles = record.ContentFiles.ToList();
+            PublishedSigned = record.PublishedSigned;
+            Id = new UpdateRevisionId(record.Package.PackageId, 1);
         }
 
         /// <summary> The package as read back from the published SDP file. </summary>
@@ -298,11 +382,8 @@ namespace Microsoft.UpdateServices.Administration
 
         public UpdateSummaryCollection GetSummaryPerComputerTargetGroup()
         {
-            lock (_server.Sync)
-            {
-                return new UpdateSummaryCollection(_server.Groups.Select(g =>
-                    new Summary(g.Id, g.Members().Select(c => c.StateOf(Id.UpdateId)).ToList())));
-            }
+            return new UpdateSummaryCollection(_server.Read(s => s.Groups.Select(g => new Summary(g.Id,
+                s.Computers.Where(c => c.GroupIds.Contains(g.Id)).Select(c => ComputerTarget.StateOf(c, Id.UpdateId)).ToList())).ToList()));
         }
 
         public UpdateApprovalCollection GetUpdateApprovals() => new UpdateApprovalCollection(Approvals());
@@ -320,33 +401,41 @@ namespace Microsoft.UpdateServices.Administration
         /// <summary> An approval replaces the group's earlier approval of this update. </summary>
         public IUpdateApproval Approve(UpdateApprovalAction action, IComputerTargetGroup computerTargetGroup, DateTime deadline)
         {
-            lock (_server.Sync)
+            var approval = new ApprovalRecord { GroupId = computerTargetGroup.Id, Action = action, Deadline = deadline, CreationDate = DateTime.UtcNow };
+            _server.Change(s =>
             {
-                _approvals.RemoveAll(a => a.ComputerTargetGroupId == computerTargetGroup.Id);
-                var approval = new Approval(this, action, computerTargetGroup.Id, deadline);
-                _approvals.Add(approval);
-                return approval;
-            }
+                var approvals = Record(s).Approvals;
+                approvals.RemoveAll(a => a.GroupId == approval.GroupId);
+                approvals.Add(approval);
+            });
+            return new Approval(this, approval);
         }
 
         public void ExportPackageMetadata(string file) => Package.Save(file);
 
+        /// <summary> This update in the server's state; gone once deleted. </summary>
+        private UpdateRecord Record(ServerState state)
+        {
+            return state.Updates.FirstOrDefault(u => u.Package.PackageId == Id.UpdateId)
+                ?? throw new WsusObjectNotFoundException(string.Format("Update {0} not found on {1}", Id, _server.Name));
+        }
+
         private List<Approval> Approvals()
         {
-            lock (_server.Sync) return _approvals.ToList();
+            return _server.Read(s => Record(s).Approvals.Select(a => new Approval(this, a)).ToList());
         }
 
         private class Approval : IUpdateApproval
         {
             private readonly Update _update;
 
-            public Approval(Update update, UpdateApprovalAction action, Guid groupId, DateTime deadline)
+            public Approval(Update update, ApprovalRecord record)
             {
                 _update = update;
-                Action = action;
-                ComputerTargetGroupId = groupId;
-                Deadline = deadline;
-                CreationDate = DateTime.UtcNow;
+                Action = record.Action;
+                ComputerTargetGroupId = record.GroupId;
+                Deadline = record.Deadline;
+                CreationDate = record.CreationDate;
             }
 
             public DateTime CreationDate { get; }
@@ -356,7 +445,7 @@ namespace Microsoft.UpdateServices.Administration
 
             public void Delete()
             {
-                lock (_update._server.Sync) _update._approvals.Remove(this);
+                _update._server.Change(s => _update.Record(s).Approvals.RemoveAll(a => a.GroupId == ComputerTargetGroupId && a.CreationDate == CreationDate));
             }
         }
 

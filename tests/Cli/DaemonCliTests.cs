@@ -25,6 +25,7 @@ namespace Welrotec.Tests.Cli
 				Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Temp, "registry"));
 			}
 			DaemonFileCache.CacheRoot = Path.Combine(Temp, "cache");
+			Environment.SetEnvironmentVariable(AdminProxy.RootVariable, Path.Combine(Temp, "wsus"));
 		}
 
 		static string Cli(params string[] args)
@@ -36,18 +37,20 @@ namespace Welrotec.Tests.Cli
 
 		static RegistryKey Settings => Registry.LocalMachine.CreateSubKey(@"Software\Welrotec\SVMPatch");
 
+		/// <summary> The command line in a process of its own, as a user starts it </summary>
+		static string Run(string args)
+		{
+			var start = new ProcessStartInfo("mono", $"\"{typeof(DaemonCli).Assembly.Location}\" {args}") { UseShellExecute = false, RedirectStandardOutput = true };
+			start.EnvironmentVariables["MONO_REGISTRY_PATH"] = Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH");
+			using var process = Process.Start(start);
+			var output = process.StandardOutput.ReadToEnd();
+			process.WaitForExit();
+			return output;
+		}
+
 		[Fact]
 		public void UsageAndBadArgumentsThroughTheProgram()
 		{
-			string Run(string args)
-			{
-				var start = new ProcessStartInfo("mono", $"\"{typeof(DaemonCli).Assembly.Location}\" {args}") { UseShellExecute = false, RedirectStandardOutput = true };
-				start.EnvironmentVariables["MONO_REGISTRY_PATH"] = Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH");
-				using var process = Process.Start(start);
-				var output = process.StandardOutput.ReadToEnd();
-				process.WaitForExit();
-				return output;
-			}
 			var usage = Run("help");
 			Assert.Contains("-r, --run <tasksFile>", usage);
 			Assert.Contains("-x, --export <updateId> <revision> <fileOrDirectory>", usage);
@@ -121,7 +124,7 @@ namespace Welrotec.Tests.Cli
 
 			computer.SetUpdateInstallationState(update.Id.UpdateId, UpdateInstallationState.Installed);
 			Assert.Equal("pc1.cli.test", JArray.Parse(Cli("-c", "-w", "http://wsus-cli:8530")).Single()["full_name"]);
-			var states = JArray.Parse(Cli("-u", "-w", "http://wsus-cli:8530")).Single();
+			var states = JArray.Parse(Run("-u -w http://wsus-cli:8530")).Single(); // another process sees the same server
 			Assert.Equal(update.Id.UpdateId, (Guid)states["installed"].Single());
 
 			var exported = Cli("-x", update.Id.UpdateId.ToString(), update.Id.RevisionNumber.ToString(), Temp, "-w", "http://wsus-cli:8530").Trim();

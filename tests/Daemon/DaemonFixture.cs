@@ -24,7 +24,7 @@ namespace Welrotec.Tests.Daemon
 
     /// <summary>
     /// One daemon service, started as mono-service starts it (OnStart), against the SVM stand-in, the WSUS stand-in
-    /// "wsus-test" and a local file server; registry, cache and signing folders in a temporary folder.
+    /// "wsus-test" and a local file server; registry, WSUS state, cache and signing folders in a temporary folder.
     /// The poll period is a day, so the service polls once at start and then whenever a test sends PollTasksNow.
     /// </summary>
     public sealed class DaemonFixture : IDisposable
@@ -39,6 +39,7 @@ namespace Welrotec.Tests.Daemon
         public DaemonFixture()
         {
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Root, "registry"));
+            Environment.SetEnvironmentVariable(AdminProxy.RootVariable, Path.Combine(Root, "wsus"));
             Files = new FileServer(Path.Combine(Root, "www"));
             Svm.AddAccountToken(AccountToken);
             var config = Config();
