@@ -265,8 +265,10 @@ namespace Microsoft.UpdateServices.Administration
 
         public ComputerTargetCollection GetComputerTargets()
         {
-            return new ComputerTargetCollection(_server.Read(s => s.Computers.Where(c => c.GroupIds.Contains(Id)).Select(c => new ComputerTarget(_server, c)).ToList()));
+            return new ComputerTargetCollection(_server.Read(s => Members(s, Id).Select(c => new ComputerTarget(_server, c)).ToList()));
         }
+
+        internal static IEnumerable<ComputerRecord> Members(ServerState state, Guid groupId) => state.Computers.Where(c => c.GroupIds.Contains(groupId));
 
         public IComputerTargetGroup GetParentTargetGroup()
         {
@@ -383,7 +385,7 @@ namespace Microsoft.UpdateServices.Administration
         public UpdateSummaryCollection GetSummaryPerComputerTargetGroup()
         {
             return new UpdateSummaryCollection(_server.Read(s => s.Groups.Select(g => new Summary(g.Id,
-                s.Computers.Where(c => c.GroupIds.Contains(g.Id)).Select(c => ComputerTarget.StateOf(c, Id.UpdateId)).ToList())).ToList()));
+                ComputerTargetGroup.Members(s, g.Id).Select(c => ComputerTarget.StateOf(c, Id.UpdateId)).ToList())).ToList()));
         }
 
         public UpdateApprovalCollection GetUpdateApprovals() => new UpdateApprovalCollection(Approvals());
