@@ -20,6 +20,11 @@ namespace Stubs.Cloud
             request.Query.TryGetValue("comp", out var comp);
             if (request.Method == "PUT" && comp == "block")
             {
+                if (request.Body.Length == 0)
+                {
+                    // Azure refuses an empty block.
+                    return StorageError(400, "InvalidHeaderValue", "The value for one of the HTTP headers is not in the correct format.");
+                }
                 file.Blocks[request.Query["blockid"]] = request.Body;
                 return Created();
             }

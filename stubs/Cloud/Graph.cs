@@ -26,6 +26,9 @@ namespace Stubs.Cloud
         /// <summary>Items per page when the request gives no $top (Graph's default for groups is 100).</summary>
         public int PageSize { get; set; } = 100;
 
+        /// <summary>Leaves committed files in commitFilePending, as Intune does while it is still processing them.</summary>
+        public bool CommitPending { get; set; }
+
         public string AddGroup(string displayName)
         {
             lock (_sync)
@@ -200,7 +203,7 @@ namespace Stubs.Cloud
                 var complete = content != null && content.LongLength == (long?)stored.Json["sizeEncrypted"] && content.Length > 32
                     && new HMACSHA256(Convert.FromBase64String((string)stored.EncryptionInfo["macKey"])).ComputeHash(content, 32, content.Length - 32)
                         .SequenceEqual(Convert.FromBase64String((string)stored.EncryptionInfo["mac"]));
-                stored.Json["uploadState"] = complete ? "commitFileSuccess" : "commitFileFailed";
+                stored.Json["uploadState"] = CommitPending ? "commitFilePending" : complete ? "commitFileSuccess" : "commitFileFailed";
                 stored.Json["isCommitted"] = complete;
                 return new Reply(200);
             }

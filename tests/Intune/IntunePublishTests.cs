@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using Newtonsoft.Json.Linq;
+using IntuneWinPublish.AzureStorage;
 using Stubs.Cloud;
 using Welrotec.IntuneWinPublish;
 using Welrotec.IntuneWinPublish.PublishClient;
@@ -77,7 +78,7 @@ namespace Welrotec.Tests.Intune
 		}
 
 		[Fact]
-		public void PublishPackage_SpsExe_AddsRegistryRequirementsAndUploadsTheLargeFileInBlocksUnderTheExistingCategory()
+		public void PublishPackage_SpsExe_AddsRegistryRequirementsAndUploadsTheLargeFileInBlocksUnderTheExistingCategory_OverAnExtractFolderLeftBehind()
 		{
 			var name = "Sps Exe " + Guid.NewGuid().ToString("N");
 			var category = "Existing " + Guid.NewGuid().ToString("N");
@@ -88,11 +89,12 @@ namespace Welrotec.Tests.Intune
 
 			var (response, app) = Publish(name, Task($"\"package_name\":\"{name}\",\"filename\":\"setup.exe\",\"package_arguments\":\"/S\",\"vendor_name\":\"Vendor Inc\"," +
 				$"\"secunia_custom_naming\":true,\"patched_version\":\"2.0\",\"architecture\":\"both32and64\",\"package_id\":\"{packageId}\""),
-				folder => Exe(folder, setup), category.ToUpperInvariant(), null);
+				folder => { Directory.CreateDirectory(Path.Combine(folder, "Output", "Extract")); return Exe(folder, setup); }, category.ToUpperInvariant(), null);
 
 			Assert.True(response.Success, response.ErrorMessage);
 			Assert.Equal(app.Id, response.ApplicationId);
 			Assert.Equal("sps.exe /S", (string)app.Json["installCommandLine"]);
+			Assert.Equal("x86, x64", (string)app.Json["applicableArchitectures"]);
 			Assert.Equal("Galmevik", (string)app.Json["publisher"]);
 			Assert.Null(app.Json["msiInformation"]);
 			Assert.Equal(new[] { @"HKLM:\Software\Galmevik\Updates\Installed\" + packageId, @"HKLM:\SOFTWARE\Wow6432Node\Galmevik\Updates\Installed\" + packageId },
@@ -108,14 +110,16 @@ namespace Welrotec.Tests.Intune
 		}
 
 		[Fact]
-		public void PublishPackage_CommitRefused_RollsTheAppBackAndAnswersAnError()
+		public void PublishPackage_CommitRefusedOrLeftPending_RollsTheAppBackAndAnswersAnError()
 		{
-			var name = "Refused " + Guid.NewGuid().ToString("N");
+			(PublishAppResponse, StoredApp) PublishSetup(string name) =>
+				Publish(name, Task($"\"package_name\":\"{name}\",\"filename\":\"setup.exe\",\"vendor_name\":\"Vendor Inc\",\"vpm_id\":\"vpm-1\",\"package_id\":\"{Guid.NewGuid()}\""),
+					folder => Exe(folder, Encoding.ASCII.GetBytes("setup")), null, null);
+
 			Cloud.StandIn.Refuse = (method, path) => path.EndsWith("/commit");
 			try
 			{
-				var (response, app) = Publish(name, Task($"\"package_name\":\"{name}\",\"filename\":\"setup.exe\",\"vendor_name\":\"Vendor Inc\",\"vpm_id\":\"vpm-1\",\"package_id\":\"{Guid.NewGuid()}\""),
-					folder => Exe(folder, Encoding.ASCII.GetBytes("setup")), null, null);
+				var (response, app) = PublishSetup("Refused " + Guid.NewGuid().ToString("N"));
 
 				Assert.False(response.Success);
 				Assert.Contains("refuse POST", response.ErrorMessage);
@@ -125,6 +129,39 @@ namespace Welrotec.Tests.Intune
 			{
 				Cloud.StandIn.Refuse = null;
 			}
+
+			Cloud.StandIn.CommitPending = true;
+			try
+			{
+				var (response, app) = PublishSetup("Pending " + Guid.NewGuid().ToString("N"));
+
+				Assert.False(response.Success);
+				Assert.Equal(ErrorConstants.FileReqNotComplete, response.ErrorMessage);
+				Assert.Null(app);
+			}
+			finally
+			{
+				Cloud.StandIn.CommitPending = false;
+			}
+		}
+
+		[Fact]
+		public void UploadFileToAzureStorage_FileOfWholeBlocks_IsUploadedWithoutAnEmptyBlock()
+		{
+			var app = new StoredApp(new JObject { ["id"] = Guid.NewGuid().ToString() });
+			var file = new StoredFile("1", Guid.NewGuid().ToString());
+			app.Files.Add(file);
+			Cloud.StandIn.Apps[app.Id] = app;
+			var path = Path.GetTempFileName();
+			var content = new byte[8 * 1024 * 1024];
+			new Random(11).NextBytes(content);
+			File.WriteAllBytes(path, content);
+
+			AzureStorageClient.UploadFileToAzureStorageAsync($"http://127.0.0.1:{Cloud.StandIn.Port}/standin/intune/{file.Id}.bin?sv=2018-03-28&sr=b&sp=rw&sig=x", path).GetAwaiter().GetResult();
+
+			Assert.Equal(2, file.BlockIds.Count);
+			Assert.Equal(content, file.Content);
+			File.Delete(path);
 		}
 	}
 }

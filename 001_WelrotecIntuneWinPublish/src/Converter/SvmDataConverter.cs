@@ -61,7 +61,7 @@ namespace Welrotec.IntuneWinPublish.Converter
                 case "only32":
                     return WindowsArchitecture.X86;
                 case "both32and64":
-                    return WindowsArchitecture.None;
+                    return WindowsArchitecture.X86 | WindowsArchitecture.X64;
                 default:
                     return WindowsArchitecture.X64;
             }

@@ -51,11 +51,11 @@ namespace Welrotec.IntuneWinPublish.Lob
                 await _client.DeviceAppManagement.MobileAppCategories.Request()
                     .AddAsync(new MobileAppCategory { DisplayName = appCategory });
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                Log("Error occured while adding app category: {0} \"" + appCategory + "\"");
+                Log("Error occured while adding app category: \"" + appCategory + "\"");
 
-                throw new Exception("Error occured while adding app category: {0} \"" + appCategory + "\"");
+                throw new Exception("Error occured while adding app category: \"" + appCategory + "\"", ex);
             }
         }
 
@@ -70,10 +70,10 @@ namespace Welrotec.IntuneWinPublish.Lob
 
                 await _client.PostJsonAsync<Entity>(uriBuilder.BuildAddAppCategoryUri(mobileAppId), content);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                Log(string.Format("Error occured while adding app category: {0}", mobileAppCategory.DisplayName));
-                throw new Exception(string.Format("Error occured while adding app category: {0}", mobileAppCategory.DisplayName));
+                Log(string.Format("Error occured while adding app category: {0}", appCategory));
+                throw new Exception(string.Format("Error occured while adding app category: {0}", appCategory), ex);
             }
         }
 

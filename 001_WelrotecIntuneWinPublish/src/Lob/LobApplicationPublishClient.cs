@@ -225,6 +225,10 @@ namespace Welrotec.IntuneWinPublish.Lob
 
                 attempts--;
             }
+            if (attempts == 0)
+            {
+                throw new Exception(ErrorConstants.FileReqNotComplete);
+            }
             file.ThrowIfNull(ErrorConstants.FileReqNotComplete);
 
             return file;

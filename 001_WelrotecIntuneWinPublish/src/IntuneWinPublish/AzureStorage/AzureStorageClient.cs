@@ -46,7 +46,7 @@ namespace IntuneWinPublish.AzureStorage
 
             int currentPosition = 0;
             int bytesToCopy = chunk;
-            while (bytesToCopy == chunk)
+            while (bytesToCopy == chunk && currentPosition < fileContent.Length)
             {
                 if (currentPosition + bytesToCopy > fileContent.Length)
                 {

@@ -15,11 +15,15 @@ namespace Welrotec.IntuneWinPublish.Lob.Win32.Extractor
             try
             {
                 intuneWinPackage.IntuneWinExtractedPath = Path.Combine(Path.GetDirectoryName(sourcePackagePath), "Extract");
+                if (Directory.Exists(intuneWinPackage.IntuneWinExtractedPath))
+                {
+                    Directory.Delete(intuneWinPackage.IntuneWinExtractedPath, true);
+                }
                 if (!Directory.Exists(intuneWinPackage.IntuneWinExtractedPath))
                 {
                     ZipFile.ExtractToDirectory(sourcePackagePath, intuneWinPackage.IntuneWinExtractedPath);
                     intuneWinPackage.IntuneWinFilePath = Directory.GetFiles(intuneWinPackage.IntuneWinExtractedPath, "*.intunewin", SearchOption.AllDirectories).FirstOrDefault();
-                    var fileStream = new StreamReader(Directory.GetFiles(intuneWinPackage.IntuneWinExtractedPath, "detection.xml", SearchOption.AllDirectories).FirstOrDefault());
+                    using var fileStream = new StreamReader(Directory.GetFiles(intuneWinPackage.IntuneWinExtractedPath, "detection.xml", SearchOption.AllDirectories).FirstOrDefault());
                     var serializer = new XmlSerializer(typeof(ApplicationInfo));
                     var intuneAppInfo = (ApplicationInfo)serializer.Deserialize(fileStream);
                     fileStream.Close();
