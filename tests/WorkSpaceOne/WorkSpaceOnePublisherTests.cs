@@ -114,7 +114,7 @@ namespace Welrotec.Tests
 		}
 
 		[Fact]
-		public void Incomplete_connection_data_throws_and_a_wrong_password_is_answered_401()
+		public void Incomplete_connection_data_throws_and_a_wrong_password_is_answered_401_and_an_html_error_page_keeps_the_web_error()
 		{
 			Exception Fails(IWorkSpaceOneConnectionData conn) => Assert.ThrowsAny<Exception>(() => _publisher.GetSystemInfo(conn));
 			Assert.Contains("Server is not specified", Fails(new WorkSpaceOneConnectionDataBasic(null, Tenant, "api-admin", "s3cret")).Message);
@@ -125,6 +125,35 @@ namespace Welrotec.Tests
 			Assert.False(refused.IsSuccess);
 			Assert.Contains("401", refused.Error.Message);
 			Assert.Contains("User credentials are invalid.", refused.Error.Message);
+
+			// A server address that reaches a web server other than Workspace ONE: it answers with an HTML page.
+			using (var site = new HttpListener())
+			{
+				var url = new Uri($"http://127.0.0.1:{FreePort()}/");
+				site.Prefixes.Add(url.ToString());
+				site.Start();
+				Task.Run(() =>
+				{
+					var ctx = site.GetContext();
+					var page = System.Text.Encoding.ASCII.GetBytes("<html><body><h1>Not Found</h1></body></html>");
+					ctx.Response.StatusCode = 404;
+					ctx.Response.ContentType = "text/html";
+					ctx.Response.OutputStream.Write(page, 0, page.Length);
+					ctx.Response.Close();
+				});
+				var notFound = _publisher.GetSystemInfo(new WorkSpaceOneConnectionDataBasic(url, Tenant, "api-admin", "s3cret"));
+				Assert.False(notFound.IsSuccess);
+				Assert.Equal("The remote server returned an error: (404) Not Found.", notFound.Error.Message);
+			}
+		}
+
+		private static int FreePort()
+		{
+			var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+			probe.Start();
+			int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+			probe.Stop();
+			return port;
 		}
 
 		[Fact]

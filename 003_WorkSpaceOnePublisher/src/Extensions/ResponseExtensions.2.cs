@@ -71,9 +71,19 @@ namespace WorkSpaceOnePublisher.Extensions
 
             if (exception.Response != null)
             {
-                dynamic jsonResult = JsonConvert.DeserializeObject(new System.IO.StreamReader(exception.Response.GetResponseStream()).ReadToEnd());
+                using (var streamReader = new System.IO.StreamReader(exception.Response.GetResponseStream()))
+                {
+                    try
+                    {
+                        dynamic jsonResult = JsonConvert.DeserializeObject(streamReader.ReadToEnd());
 
-                response.Error.Message += string.Format(" {0}", jsonResult.message);
+                        response.Error.Message += string.Format(" {0}", jsonResult.message);
+                    }
+                    catch (Exception)
+                    {
+                        // not a JSON error body (an HTML page, XML or nothing): the web error's message stands
+                    }
+                }
             }
 
             response.Error.Data = exception.Data;

@@ -43,7 +43,7 @@ namespace WorkSpaceOnePublisher.Extensions
             var resp2 = (Response)resp;
             if (ex is WebException webEx)
             {
-                if (webEx.Status == WebExceptionStatus.ConnectionClosed) // API or Site does not exist 
+                if (webEx.Status == WebExceptionStatus.ConnectionClosed || webEx.Response == null) // API or Site does not exist or did not answer
                 {
                     resp2.Error.Message = webEx.Message;
                     resp2.Error.Exception = webEx;
