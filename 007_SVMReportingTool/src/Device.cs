@@ -154,13 +154,13 @@ namespace SVMReportingTool
         {
             return "\"" + this.partiton_id + "\"," +
                 this.nsi_device_id + ",\"" +
-                this.host_name + "\"," +
+                this.host_name.Replace("\"", "\"\"") + "\"," +
                 this.score + "," +
                 this.num_insecure + "," +
                 this.num_eol + "," +
                 this.num_patched + "," +
                 this.num_installations + ",\"" +
-                this.group_name + "\"," +
+                this.group_name.Replace("\"", "\"\"") + "\"," +
                 this.software_inspector_id + ",\"" +
                 this.updated + "\"," +
                 this.software_inspector_version;

@@ -64,11 +64,11 @@ namespace SVMReportingTool
         {
             return 
             product_id +
-        ",\"" + product_name + "\"," +
+        ",\"" + product_name?.Replace("\"", "\"\"") + "\"," +
         version+ "," +
         state+ "," +
         vuln_id + ",\"" +
-        vuln_title + "\"," +
+        vuln_title?.Replace("\"", "\"\"") + "\"," +
         vuln_criticality + "," +
         vuln_threat_score + "," +
         vuln_create_date + "," +
@@ -77,7 +77,7 @@ namespace SVMReportingTool
         vuln_cvss3_score + "," +
         vuln_cvss_score_all + ",\"" +
         path + "\",\"" +
-        vendor_name + "\",\"" +
+        vendor_name?.Replace("\"", "\"\"") + "\",\"" +
         direct_download + "\",\"" +
         secure_version + "\",\"" +
         missing_ms_kb + "\",\"" +
@@ -85,7 +85,7 @@ namespace SVMReportingTool
         vpm_id + ",\"" +
         partiton_id + "\"," +
         nsi_device_id + ",\"" +
-        host_name + "\"";
+        host_name?.Replace("\"", "\"\"") + "\"";
         }
     }
 }

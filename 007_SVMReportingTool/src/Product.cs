@@ -68,9 +68,9 @@ namespace SVMReportingTool
         public override string ToString()
         {
             return "\"" + partiton_id + "\"," + num_eol.ToString() + "," + num_insecure.ToString() + "," + num_patched.ToString() + "," +
-                num_hosts.ToString() + "," + num_installations.ToString() + "," + product_id + ",\"" + product_name + "\",\"" + soft_type + "\",\"" + secure_version + "\",\"" +
-                vendor_name + "\"," + vuln_criticality + "," + vuln_cvss3_score + "," + vuln_cvss_score +
-                "," + vuln_cvss_score_all + "," + vuln_threat_score + "," + vuln_id + ",\"" + vuln_title + "\",\"" + group_name + "\",\"" + direct_download + "\"";
+                num_hosts.ToString() + "," + num_installations.ToString() + "," + product_id + ",\"" + product_name.Replace("\"", "\"\"") + "\",\"" + soft_type + "\",\"" + secure_version + "\",\"" +
+                vendor_name.Replace("\"", "\"\"") + "\"," + vuln_criticality + "," + vuln_cvss3_score + "," + vuln_cvss_score +
+                "," + vuln_cvss_score_all + "," + vuln_threat_score + "," + vuln_id + ",\"" + vuln_title.Replace("\"", "\"\"") + "\",\"" + group_name?.Replace("\"", "\"\"") + "\",\"" + direct_download + "\"";
         }
     }
 }

@@ -24,6 +24,9 @@ namespace Welrotec.Tests
 			Assert.Equal("\"partition-1\",0,3,11,12,14,4711,\"7-Zip 22.x\",\"Program\",\"23.1.0.0\",\"Igor Pavlov\",2,7.8,6.8,6.8,23,119001," +
 				"\"7-Zip Heap Overflow Vulnerability\",\"\",\"https://www.7-zip.org/a/7z2301-x64.msi\"", product.ToString());
 
+			product.vendor_name = "Igor \"7-Zip\" Pavlov";
+			Assert.Contains(",\"Igor \"\"7-Zip\"\" Pavlov\",", product.ToString());
+
 			var installed = new HostProduct();
 			installed.Init(device, JObject.Parse(@"{""product_id"": 4711, ""product_name"": ""7-Zip 22.x"", ""version"": ""22.1.0.0"",
 				""state"": ""insecure"", ""vuln_id"": 119001, ""vuln_title"": ""7-Zip Heap Overflow Vulnerability"", ""vuln_criticality"": 2,
