@@ -53,6 +53,7 @@ namespace Welrotec.Tests.Intune
 
 			Assert.True(Cloud.StandIn.Groups.Count > Cloud.StandIn.PageSize);
 			Assert.Equal(Cloud.StandIn.Groups.Select(g => (string)g["id"] + "=" + g["displayName"]), groups.Select(g => g.Id + "=" + g.DisplayName));
+			Assert.ThrowsAny<System.Exception>(() => new AssignmentGroup().GetAssignmentGroups(Cloud.Data(clientId: "unknown-client")));
 		}
 	}
 }

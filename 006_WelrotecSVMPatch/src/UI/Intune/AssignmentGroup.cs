@@ -45,6 +45,7 @@ namespace Welrotec.SVM.Patch.UI.Intune
             }
             catch (Exception)
             {
+                throw;
             }
             return groups;
         }
