@@ -49,7 +49,7 @@ namespace Welrotec.IntuneWinConversion.IntuneConverter
 
             try
             {
-                var exeProcess = Process.Start(startInfo);
+                using var exeProcess = Process.Start(startInfo);
 
                 int currTime = 0;
                 int delay = 20000;
