@@ -160,7 +160,7 @@ namespace Welrotec.IntuneWinPublish.Converter
 
             foreach (var filePath in svmData.PackagePaths)
             {
-                if (filePath.Csidls.Any())
+                if (filePath.Csidls?.Any() == true)
                 {
                     foreach (var path in filePath.Csidls)
                     {

@@ -18,7 +18,7 @@ namespace WorkSpaceOne.Builders
         {
             _svmData = svmData;
             _builder = new DataContingencyBuilder(_svmData);
-            _paths = GetResolvedPackagePaths(_svmData.PackagePaths).ToArray();
+            _paths = GetResolvedPackagePaths(_svmData.PackagePaths).Distinct().ToArray();
         }
         internal DeploymentOptions GetDeploymentOptions()
         {
@@ -77,7 +77,7 @@ namespace WorkSpaceOne.Builders
 
                 foreach (var packagePath in paths)
                 {
-                    stringBuilder.Append(packagePath.Csidls.Any() ? WorkSpaceOne.Helpers.WorkSpaceOneHelper.GetPathVariable(packagePath.Csidls.First()) : string.Empty);
+                    stringBuilder.Append(packagePath.Csidls?.Any() == true ? WorkSpaceOne.Helpers.WorkSpaceOneHelper.GetPathVariable(packagePath.Csidls.First()) : string.Empty);
                     resolvedPaths.Add($"{stringBuilder}{packagePath.FilePath}");
                     stringBuilder.Clear();
                 }

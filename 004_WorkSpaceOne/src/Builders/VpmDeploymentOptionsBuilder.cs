@@ -20,7 +20,7 @@ namespace WorkSpaceOne.Builders
         {
             _svmData = svmData;
             _builder = new DataContingencyBuilder(_svmData);
-            _paths = GetResolvedPackagePaths(_svmData.PackagePaths).ToArray();
+            _paths = GetResolvedPackagePaths(_svmData.PackagePaths).Distinct().ToArray();
         }
         internal DeploymentOptions GetDeploymentOptions()
         {
@@ -87,7 +87,7 @@ namespace WorkSpaceOne.Builders
 
                 foreach (var packagePath in paths)
                 {
-                    stringBuilder.Append(packagePath.Csidls.Any() ? WorkSpaceOneHelper.GetPathVariable(packagePath.Csidls.First()) : string.Empty);
+                    stringBuilder.Append(packagePath.Csidls?.Any() == true ? WorkSpaceOneHelper.GetPathVariable(packagePath.Csidls.First()) : string.Empty);
                     resolvedPaths.Add($"{stringBuilder}{packagePath.FilePath}");
                     stringBuilder.Clear();
                 }

@@ -19,7 +19,7 @@ namespace WorkSpaceOne.Extensions
 
                 foreach (var packagePath in paths)
                 {
-                    stringBuilder.Append(packagePath.Csidls.Any() ? WorkSpaceOneHelper.GetPathVariable(packagePath.Csidls.First()) : string.Empty);
+                    stringBuilder.Append(packagePath.Csidls?.Any() == true ? WorkSpaceOneHelper.GetPathVariable(packagePath.Csidls.First()) : string.Empty);
                     resolvedPaths.Add($"{stringBuilder}{packagePath.FilePath}");
                     stringBuilder.Clear();
                 }

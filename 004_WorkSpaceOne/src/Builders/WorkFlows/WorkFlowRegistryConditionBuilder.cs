@@ -31,7 +31,7 @@ namespace WorkSpaceOne.Builders.WorkFlows
                 ConnectingOperator = ConnectingOperatorType.And.GetDescription(),
                 Criteria = new Criteria
                 {
-                    Property = "Type",
+                    Property = "Value",
                     Operator = "StringContains",
                     Value = registryValue
                 }

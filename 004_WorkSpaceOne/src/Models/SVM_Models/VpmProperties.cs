@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Threading.Tasks;
 using Newtonsoft.Json;
 
 namespace WorkSpaceOne.Models.SVM_Models
@@ -8,10 +7,10 @@ namespace WorkSpaceOne.Models.SVM_Models
   {
     public VpmProperties()
     {
-      Tasks = new List<Task>();
+      Tasks = new List<SvmTask>();
     }
 
     [JsonProperty("tasks")]
-    public IList<Task> Tasks { get; set; }
+    public IList<SvmTask> Tasks { get; set; }
   }
 }
