@@ -120,12 +120,12 @@ namespace Welrotec.SVM.Patch.Daemon
                 TimeSpan attemptDelay = options.InitialRetryDelay;
                 for (int i = 1; i <= options.MaxAttempts; ++i)
                 {
-                    var response = await Client.GetAsync(options.Uri, HttpCompletionOption.ResponseHeadersRead, cancel);
+                    using var response = await Client.GetAsync(options.Uri, HttpCompletionOption.ResponseHeadersRead, cancel);
                     if (!response.IsSuccessStatusCode && i < options.MaxAttempts)
                     {
                         DaemonLogger.Log.FileDownloadRetry((int)attemptDelay.TotalSeconds, options.Uri.ToString());
-                        attemptDelay = attemptDelay.Add(attemptDelay);
                         await Task.Delay(attemptDelay);
+                        attemptDelay = attemptDelay.Add(attemptDelay);
                         continue;
                     }
                     entry = await DaemonFileCacheEntry.DownloadAsync(response, options, cancel);

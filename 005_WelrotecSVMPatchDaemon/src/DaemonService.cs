@@ -112,7 +112,7 @@ namespace Welrotec.SVM.Patch.Daemon
             var t = PollSvmIndefinitely((IServiceProvider)services!);
             try
             {
-                t.Wait(_cancelSource!.Token);
+                t.Wait();
             }
             catch (OperationCanceledException)
             {

@@ -52,6 +52,7 @@ namespace Welrotec.SVM.Patch.Daemon
                     Console.ForegroundColor = ConsoleColor.Yellow;
                     Console.WriteLine(e.Message);
                     Console.ResetColor();
+                    Environment.ExitCode = 1;
                 }
             }
             else

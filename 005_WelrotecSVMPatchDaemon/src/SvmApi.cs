@@ -173,8 +173,8 @@ namespace Welrotec.SVM.Patch.Daemon
                 string ldapServer = GetJoinedDomain();
                 if (!String.IsNullOrEmpty(ldapServer))
                 {
-                    PrincipalContext domainContext = new PrincipalContext(ContextType.Domain, ldapServer + ":636", null, ContextOptions.Negotiate);
-                    ComputerPrincipal computerPrincipal = ComputerPrincipal.FindByIdentity(domainContext, Environment.MachineName);
+                    using PrincipalContext domainContext = new PrincipalContext(ContextType.Domain, ldapServer + ":636", null, ContextOptions.Negotiate);
+                    using ComputerPrincipal computerPrincipal = ComputerPrincipal.FindByIdentity(domainContext, Environment.MachineName);
                     if (computerPrincipal != null)
                     {
                         DaemonLogger.Log.DistiguishedName(computerPrincipal.DistinguishedName);
@@ -247,6 +247,7 @@ namespace Welrotec.SVM.Patch.Daemon
 
                         DaemonLogger.Log.ApiAuthenticationExpired();
                         await AuthenticateAsync();
+                        response.Dispose();
                         response = await sendAsync(url);
 
                     }
@@ -257,6 +258,7 @@ namespace Welrotec.SVM.Patch.Daemon
                         // Fall back to uncompressed on 400 Bad Request
                         DaemonLogger.Log.Trace("Disabling GZip compression");
                         JsonContent.DisableCompression = true;
+                        response.Dispose();
                         response = await sendAsync(url);
                     }
 
@@ -325,7 +327,7 @@ namespace Welrotec.SVM.Patch.Daemon
             }
 
             _client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue(
-                "Token", refreshToken ?? accountToken);
+                "Token", String.IsNullOrWhiteSpace(refreshToken) ? accountToken : refreshToken);
 
             using (var response = await RetryPostAsync(AuthApi,
                 new AuthRequest(MachineGuid, _settings.DaemonName)))

@@ -8,7 +8,7 @@ namespace Welrotec.SVM.Patch.Daemon
     {
         public static string GetHash<Alg>(Stream data) where Alg : HashAlgorithm, new()
         {
-            var alg = new Alg();
+            using var alg = new Alg();
             using (data)
                 return BitConverter.ToString(alg.ComputeHash(data)).Replace("-", "");
         }

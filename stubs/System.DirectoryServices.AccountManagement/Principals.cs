@@ -29,9 +29,13 @@ namespace System.DirectoryServices.AccountManagement
         }
     }
 
-    public abstract class Principal
+    public abstract class Principal : IDisposable
     {
         public string DistinguishedName { get; protected set; }
+
+        public void Dispose()
+        {
+        }
     }
 
     public class AuthenticablePrincipal : Principal

@@ -98,6 +98,19 @@ namespace Welrotec.Tests.Daemon
         }
 
         [Fact]
+        public void PublishSkipsTheRegistryRulesOfAPathOutsideHklm()
+        {
+            var id = Guid.NewGuid();
+            var data = JObject.FromObject(Package(id, D.Files.Add("app.msi"), "app.msi", "vpm-hkcu"));
+            data["package_paths"] = JArray.FromObject(new[] { new { path_data = "app.exe", regsz = new { key = @"HKCU\Software\Test", value = "InstallDir" } } });
+
+            var result = D.RunTask("publish_package", data);
+
+            Assert.Equal("success", (string)result["status"]);
+            Assert.DoesNotContain("RegSz", Published(id).Package.InstallableItems.Single().IsSupersededApplicabilityRule);
+        }
+
+        [Fact]
         public void PublishSpsPackageBuildsSpsExeWithTheScriptAndFiles()
         {
             var id = Guid.NewGuid();

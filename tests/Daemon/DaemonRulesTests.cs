@@ -35,6 +35,16 @@ namespace Welrotec.Tests.Daemon
         }
 
         [Fact]
+        public async Task AnEmptyRefreshTokenLogsInWithTheAccountToken()
+        {
+            var config = D.Config();
+            config.RefreshToken = "";
+            using (var svm = new SvmApi(new TestServices(config)))
+                await svm.AuthenticateAsync();
+            Assert.False(string.IsNullOrEmpty(config.RefreshToken));
+        }
+
+        [Fact]
         public void ConfigurationTakesTheDefaultForMissingOrBadValuesAndParsesEachType()
         {
             Thread.Sleep(300); // the poll loop saves its configuration after posting the last result

@@ -49,11 +49,11 @@ namespace Welrotec.SVM.Patch.Daemon.Interop
                 {
                     StructSize = (uint)Marshal.SizeOf<WinTrustData>(),
                     UIChoice = WinTrustDataUIChoice.None,
-                    RevocationChecks = WinTrustDataRevocationChecks.None,
+                    RevocationChecks = WinTrustDataRevocationChecks.WholeChain,
                     UnionChoice = WinTrustDataChoice.File,
                     FileInfo = filePtr,
                     StateAction = WinTrustDataStateAction.Ignore,
-                    ProvFlags = WinTrustDataProvFlags.RevocationCheckNone,
+                    ProvFlags = WinTrustDataProvFlags.RevocationCheckChainExcludeRoot,
                     UIContext = WinTrustDataUIContext.Execute,
                 };
                 return WinVerifyTrust(IntPtr.Zero, ref GenericVerifyV2, ref data);

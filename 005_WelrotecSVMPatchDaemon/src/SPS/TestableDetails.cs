@@ -113,9 +113,15 @@ namespace Welrotec.SVM.Patch.Daemon.SPS {
 					}
 					
 					if (hasRegszStart) {
-						supersededRule.Add(! string.IsNullOrEmpty(path.PathData)
-							? new FileVersionRegszRule(path.PathData, path.Registry.Key, path.Registry.Value, path.Registry.Key64, Comparison.GreaterThan, patchedVersion)
-							: (Rule) new RegSzToVersionRule(path.Registry.Key, path.Registry.Value, path.Registry.Key64, Comparison.GreaterThan, patchedVersion));
+						try {
+							supersededRule.Add(! string.IsNullOrEmpty(path.PathData)
+								? new FileVersionRegszRule(path.PathData, path.Registry.Key, path.Registry.Value, path.Registry.Key64, Comparison.GreaterThan, patchedVersion)
+								: (Rule) new RegSzToVersionRule(path.Registry.Key, path.Registry.Value, path.Registry.Key64, Comparison.GreaterThan, patchedVersion));
+						}
+						catch (NotSupportedException ex) {
+							// Handled by skipping the rule.
+							DaemonLogger.Log.UnsupportedRegszRule(packageName, path.Registry.Key, ex.Message);
+						}
 					}
 
 					if (hasCsidlStart && hasRegszStart) {
