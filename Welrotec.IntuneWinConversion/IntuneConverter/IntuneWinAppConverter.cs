@@ -14,11 +14,10 @@ namespace Welrotec.IntuneWinConversion.IntuneConverter
                 string sourceFilePath = Path.GetDirectoryName(primaryFile);
                 //Folder where generated package will be saved
                 var outputFolder = Path.Combine(sourceFilePath, "Output");
-                var setupFile = primaryFile;
 
-                string arguments = "-c \"" + sourceFilePath + "\"" + " -s \"" + setupFile + "\"" + " -o \"" + outputFolder + "\"" + " -q";
+                string arguments = "-c \"" + sourceFilePath + "\"" + " -s \"" + primaryFile + "\"" + " -o \"" + outputFolder + "\"" + " -q";
 
-                int returnCode = RunConversionProcess(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), @"IntuneWinAppUtil.exe"), 1000000, "", arguments);
+                int returnCode = RunConversionProcess(Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), @"IntuneWinAppUtil.exe"), 1000000, "", arguments);
 
                 if (returnCode != 0)
                 {
