@@ -31,33 +31,29 @@ namespace SVMReportingTool
 
         public void Init(Device Host, dynamic item)
         {
-
-            {
-                product_id = (string)item.product_id;
-                product_name = (string)item.product_name;
-                version= (string)item.version;
-                state= (string)item.state;
-                vuln_id = (string)item.vuln_id;
-                vuln_title = (string)item.vuln_title;
-                vuln_criticality = (string)item.vuln_criticality;
-                vuln_threat_score = (string)item.vuln_threat_score;
-                vuln_create_date = (string)item.vuln_create_date;
-                vuln_count = (string)item.vuln_count;
-                vuln_cvss_score = (string)item.vuln_cvss_score;
-                vuln_cvss3_score = (string)item.vuln_cvss3_score;
-                vuln_cvss_score_all = (string)item.vuln_cvss_score_all;
-                path = (string)item.path;
-                vendor_name = (string)item.vendor_name;
-                direct_download = (string)item.direct_download;
-                secure_version= (string)item.secure_version;
-                missing_ms_kb= (string)item.missing_ms_kb;
-                soft_type= (string)item.soft_type;
-                vpm_id = (string)item.vpm_id;
-                partiton_id = Host.partiton_id;
-                nsi_device_id = Host.nsi_device_id;
-                host_name = Host.host_name;
-            }
-
+            product_id = (string)item.product_id;
+            product_name = (string)item.product_name;
+            version= (string)item.version;
+            state= (string)item.state;
+            vuln_id = (string)item.vuln_id;
+            vuln_title = (string)item.vuln_title;
+            vuln_criticality = (string)item.vuln_criticality;
+            vuln_threat_score = (string)item.vuln_threat_score;
+            vuln_create_date = (string)item.vuln_create_date;
+            vuln_count = (string)item.vuln_count;
+            vuln_cvss_score = (string)item.vuln_cvss_score;
+            vuln_cvss3_score = (string)item.vuln_cvss3_score;
+            vuln_cvss_score_all = (string)item.vuln_cvss_score_all;
+            path = (string)item.path;
+            vendor_name = (string)item.vendor_name;
+            direct_download = (string)item.direct_download;
+            secure_version= (string)item.secure_version;
+            missing_ms_kb= (string)item.missing_ms_kb;
+            soft_type= (string)item.soft_type;
+            vpm_id = (string)item.vpm_id;
+            partiton_id = Host.partiton_id;
+            nsi_device_id = Host.nsi_device_id;
+            host_name = Host.host_name;
         }
 
         public override string ToString()
