@@ -9,7 +9,7 @@ using Welrotec.SVM.Patch.Daemon.Serialization;
 
 namespace Welrotec.SVM.Patch.Daemon.Intune
 {
-    /// <summary> Publishes a cached package to Intune through the Intune library (001) </summary>
+    /// <summary> Publishes a cached package to Intune through the Intune library </summary>
     internal class IntuneApi
     {
         public Task<WorkResult> PublishIntunePackageAsync(IServiceProvider services, TaskResponse task, PublishPackageTaskData data, IntuneDeploymentData intuneConfig, IFileCacheEntry fileEntry)
