@@ -139,14 +139,14 @@ namespace Welrotec.SVM.Patch.Daemon
 
         protected override void WriteCore(EventWrittenEventArgs eventData, string message)
         {
-            var levelColor = (ConsoleColor)(eventData.Level switch
+            var levelColor = eventData.Level switch
             {
                 EventLevel.Critical => ConsoleColor.DarkMagenta,
                 EventLevel.Error => ConsoleColor.DarkRed,
                 EventLevel.Warning => ConsoleColor.DarkYellow,
                 EventLevel.Verbose => ConsoleColor.DarkGray,
                 _ => ConsoleColor.DarkCyan,
-            });
+            };
             Writer.Write(levelColor, ConsoleColor.Gray, $"[{DateTimeOffset.UtcNow:HH:mm:ss}|{Level(eventData)}]");
             Writer.WriteLine(" " + message);
         }
