@@ -224,8 +224,7 @@ namespace Welrotec.SVM.Patch.Daemon {
 
         public virtual void Load() {
             RegSerializer.Load(this);
-            var o = SvmPollPeriodOverride;
-            if (o != null) {
+            if (SvmPollPeriodOverride != null) {
                 if (SvmPollOverrideReason == "Server5xx") {
                     OverrideSvmPoll(null, null, null);
                 } else if (Version.TryParse(SvmPollOverrideReason, out var tagVersion) && tagVersion < new Version(DaemonConsts.Version)) {
