@@ -7,9 +7,9 @@ namespace Welrotec.SVM.Patch.Daemon {
         public static X509Certificate2 FindCertificate(string thumbprint) {
             var store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
             store.Open(OpenFlags.ReadOnly);
-            var matches = store.Certificates.OfType<X509Certificate2>().FirstOrDefault(x => String.Equals(x.Thumbprint, thumbprint, StringComparison.OrdinalIgnoreCase));
+            var certificate = store.Certificates.OfType<X509Certificate2>().FirstOrDefault(x => String.Equals(x.Thumbprint, thumbprint, StringComparison.OrdinalIgnoreCase));
             store.Close();
-            return matches;
+            return certificate;
         }
     }
 }
