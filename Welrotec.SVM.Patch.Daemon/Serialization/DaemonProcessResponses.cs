@@ -36,53 +36,53 @@ namespace Welrotec.SVM.Patch.Daemon.Serialization
 
         public static ComputerUpdateState FromComputer(IComputerTarget computer, UpdateScope scope)
         {
-            var s = new ComputerUpdateState();
-            s.ComputerId = computer.Id;
+            var updateState = new ComputerUpdateState();
+            updateState.ComputerId = computer.Id;
             var installInfo = scope != null ? computer.GetUpdateInstallationInfoPerUpdate(scope) : computer.GetUpdateInstallationInfoPerUpdate();
             // Store updates by UpdateInstallationState
             Dictionary<UpdateInstallationState, List<Guid>> stateLookup = new Dictionary<UpdateInstallationState, List<Guid>>();
             foreach (IUpdateInstallationInfo info in installInfo)
             {
-                List<Guid> l;
-                if (!stateLookup.TryGetValue(info.UpdateInstallationState, out l))
+                List<Guid> updateIds;
+                if (!stateLookup.TryGetValue(info.UpdateInstallationState, out updateIds))
                 {
-                    l = new List<Guid>();
-                    stateLookup.Add(info.UpdateInstallationState, l);
+                    updateIds = new List<Guid>();
+                    stateLookup.Add(info.UpdateInstallationState, updateIds);
                 }
-                l.Add(info.UpdateId);
+                updateIds.Add(info.UpdateId);
             }
             foreach (var kp in stateLookup)
             {
                 switch (kp.Key)
                 {
                     case UpdateInstallationState.Unknown:
-                        s.UnknownUpdates = kp.Value;
+                        updateState.UnknownUpdates = kp.Value;
                         break;
                     case UpdateInstallationState.NotApplicable:
-                        s.NotApplicableUpdates = kp.Value;
+                        updateState.NotApplicableUpdates = kp.Value;
                         break;
                     case UpdateInstallationState.NotInstalled:
-                        s.NotInstalledUpdates = kp.Value;
+                        updateState.NotInstalledUpdates = kp.Value;
                         break;
                     case UpdateInstallationState.Downloaded:
-                        s.DownloadedUpdates = kp.Value;
+                        updateState.DownloadedUpdates = kp.Value;
                         break;
                     case UpdateInstallationState.Installed:
-                        s.InstalledUpdates = kp.Value;
+                        updateState.InstalledUpdates = kp.Value;
                         break;
                     case UpdateInstallationState.Failed:
-                        s.FailedUpdates = kp.Value;
+                        updateState.FailedUpdates = kp.Value;
                         break;
                     case UpdateInstallationState.InstalledPendingReboot:
-                        s.InstalledPendingRebootUpdates = kp.Value;
+                        updateState.InstalledPendingRebootUpdates = kp.Value;
                         break;
                 }
                 if (kp.Key == UpdateInstallationState.Unknown)
                 {
-                    s.UnknownUpdates = kp.Value;
+                    updateState.UnknownUpdates = kp.Value;
                 }
             }
-            return s;
+            return updateState;
         }
     }
 
@@ -134,7 +134,7 @@ namespace Welrotec.SVM.Patch.Daemon.Serialization
         [JsonProperty("groups", DefaultValueHandling = DefaultValueHandling.Ignore)]
         public IEnumerable<TargetGroup> ChildGroups;
 
-        internal static IEnumerable<TargetGroup> Trees(System.Linq.ILookup<Guid?, TargetGroup> lookup, Guid? root = null)
+        internal static IEnumerable<TargetGroup> Trees(ILookup<Guid?, TargetGroup> lookup, Guid? root = null)
         {
             if (!lookup.Contains(root))
                 return null;
