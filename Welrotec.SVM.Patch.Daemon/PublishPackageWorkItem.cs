@@ -62,11 +62,11 @@ namespace Welrotec.SVM.Patch.Daemon
         public static async Task<WorkResult> PublishPackageAsync(IServiceProvider services, TaskResponse task, PublishPackageTaskData data)
         {
             ValidatePackage(data);
-            var workspaceOnePackage = string.IsNullOrEmpty(data.VendorPatchModuleId);
+            var spsPackage = string.IsNullOrEmpty(data.VendorPatchModuleId);
             var cache = services.GetService<IFileCache>();
             var config = services.GetService<IDaemonConfig>();
 
-            string matchProduct = workspaceOnePackage ?
+            string matchProduct = spsPackage ?
                 $"\ncsi_package_sha1_hash:{data.PackageSha1Hash}":
                 $"\ncsi_vpm_id:{data.VendorPatchModuleId}";
             var wsus = services.GetService<IWsusApi>();
@@ -102,7 +102,7 @@ namespace Welrotec.SVM.Patch.Daemon
                     data.PackageLocalPath = file.Path;
                 }
             }
-            var fileEntry = await GetPackageFile(services, task, data, cache, config, workspaceOnePackage);
+            var fileEntry = await GetPackageFile(services, task, data, cache, config, spsPackage);
             var sdpFileEntry = CreateSdpFile(services, task, data, fileEntry);
 
             IPackageInfo package = await wsus.PublishPackageAsync(fileEntry, sdpFileEntry, data);
@@ -187,8 +187,7 @@ namespace Welrotec.SVM.Patch.Daemon
             bool spsPackage = string.IsNullOrEmpty(_data.VendorPatchModuleId);
             var fileEntry = await GetPackageFile(services, _task, _data, cache, config, spsPackage);
 
-            IFileCacheEntry file = fileEntry;
-            WorkSpaceOneAppData appData = workspaceOneApi.BuildApplicationData(file, _data);
+            WorkSpaceOneAppData appData = workspaceOneApi.BuildApplicationData(fileEntry, _data);
             var foundAppId = await Task.Run( () => { return workspaceOneApi.FindApplicationAsync(appData.BundleId, appData.AppVersion); });
 
             if (!string.IsNullOrEmpty(foundAppId))
@@ -206,20 +205,20 @@ namespace Welrotec.SVM.Patch.Daemon
             }
 
             // Create new Application here
-            return await Task.Run(() => { return workspaceOneApi.PublishPackageAsync(file, appData); });
+            return await Task.Run(() => { return workspaceOneApi.PublishPackageAsync(fileEntry, appData); });
 
         }
 
         internal static void ValidatePackage(PublishPackageTaskData data)
         {
             bool bNPActionPackage = !string.IsNullOrEmpty(data.TemplateId);
-            bool bSpsPackage = !string.IsNullOrEmpty(data.VendorPatchModuleId);
+            bool bVpmPackage = !string.IsNullOrEmpty(data.VendorPatchModuleId);
             bool bWizardPackage = !string.IsNullOrEmpty(data.WizardId);
 
-            if (!bNPActionPackage && !bSpsPackage && !bWizardPackage && data.SpsPackageType != SpsPackageType.AgentDeployment)
+            if (!bNPActionPackage && !bVpmPackage && !bWizardPackage && data.SpsPackageType != SpsPackageType.AgentDeployment)
             {
                 throw new WorkExecutionException("Unknown package type. template_id, vpm_id or wizard_id is not provided.");
-            }else if(bNPActionPackage && bSpsPackage)
+            }else if(bNPActionPackage && bVpmPackage)
             {
                 throw new WorkExecutionException("Invalid package type. Both template_id and vpm_id are provided.");
             }
