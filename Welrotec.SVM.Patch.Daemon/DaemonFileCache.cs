@@ -30,7 +30,7 @@ namespace Welrotec.SVM.Patch.Daemon
             Services = services;
             HttpMessageHandler handler = Services.GetServiceAs<HttpMessageHandler>();
             Client = handler == null ? new HttpClient() : new HttpClient(handler);
-            Client.DefaultRequestHeaders.Add("User-Agent", "Software Vulnerability Manager Patch Daemon");
+            Client.DefaultRequestHeaders.Add("User-Agent", DaemonConsts.UserAgent);
             LoadCache();
         }
 

@@ -29,7 +29,7 @@ namespace Welrotec.SVM.Patch.Daemon
 
         public DaemonService()
         {
-            ServiceName = "Welrotec SVM Patch Daemon";
+            ServiceName = DaemonConsts.ServiceName;
         }
 
         #region ServiceBase

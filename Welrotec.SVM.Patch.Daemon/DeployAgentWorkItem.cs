@@ -45,7 +45,7 @@ namespace Welrotec.SVM.Patch.Daemon
 
             foreach (var item in serverGroups)
             {
-                const string matchProduct = "\ncsi_product_id:29837\n";
+                const string matchProduct = "\ncsi_product_id:" + DaemonConsts.AgentProductId + "\n";
                 var matchVersion = string.Format("\ncsi_version:{0}.", _data.AgentVersion.Major);
 
                 foreach (var u in wsus.GetUpdates(UpdateSources.Other).Where(u =>
@@ -63,11 +63,11 @@ namespace Welrotec.SVM.Patch.Daemon
 
                 var publishData = new PublishPackageTaskData
                 {
-                    ProductId = "29837",
+                    ProductId = DaemonConsts.AgentProductId,
                     PackageGuid = agentPackageGuid,
                     VendorName = DaemonConsts.AgentVendor,
-                    PackageName = "Deployment package for Software Vulnerability Manager Scan Agent",
-                    ProductName = "Software Vulnerability Manager Scan Agent",
+                    PackageName = DaemonConsts.AgentPackageName,
+                    ProductName = DaemonConsts.AgentProductName,
                     IsAlwaysInstallable = true,
                     PackagePaths = new List<SpsPackagePath>
                     {

@@ -92,7 +92,7 @@ namespace Welrotec.SVM.Patch.Daemon
             _client.DefaultRequestHeaders.AcceptEncoding.Add(new StringWithQualityHeaderValue("gzip", 1.0));
             _client.DefaultRequestHeaders.AcceptEncoding.Add(new StringWithQualityHeaderValue("*", 0.5));
 
-            _client.DefaultRequestHeaders.Add("User-Agent", "Software Vulnerability Manager Patch Daemon");
+            _client.DefaultRequestHeaders.Add("User-Agent", DaemonConsts.UserAgent);
         }
 
         private string MachineGuid
