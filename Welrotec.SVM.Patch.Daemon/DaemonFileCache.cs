@@ -1,4 +1,3 @@
-using Welrotec.SVM.Patch.Daemon;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -169,7 +168,7 @@ namespace Welrotec.SVM.Patch.Daemon
             string parent = Path.GetDirectoryName(entry.LocalPath);
             if (!Directory.EnumerateFileSystemEntries(parent).Any())
                 UtilityFunctions.Catching<IOException>(() => Directory.Delete(parent));
-            CachedEntries.Remove(((DaemonFileCacheEntry)entry).CacheKey);
+            CachedEntries.Remove(de.CacheKey);
             SaveCache();
         }
 

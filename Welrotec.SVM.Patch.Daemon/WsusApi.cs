@@ -169,15 +169,15 @@ namespace Welrotec.SVM.Patch.Daemon
                 var packageDirectory = Path.GetDirectoryName(packageFile.LocalPath);
                 if (packageFile.IsSigned && Path.GetExtension(packageFile.LocalPath) == ".cab")
                 {
-                    await Task.Run(() => publisher.PublishSignedPackage(packageFile.LocalPath, (string)null));
+                    await Task.Run(() => publisher.PublishSignedPackage(packageFile.LocalPath, null));
                 }
                 else if (!noTimestamp)
                 {
-                    await Task.Run(() => publisher.PublishPackage(packageDirectory, (string)null, (string)null, true, daemonConfig.TimestampUrl));
+                    await Task.Run(() => publisher.PublishPackage(packageDirectory, null, null, true, daemonConfig.TimestampUrl));
                 }
                 else
                 {
-                    await Task.Run(() => publisher.PublishPackage(packageDirectory, (string)null));
+                    await Task.Run(() => publisher.PublishPackage(packageDirectory, null));
                 }
                 return GetOtherUpdates().Where(update => update.Id == config.PackageGuid).Single();
             }
