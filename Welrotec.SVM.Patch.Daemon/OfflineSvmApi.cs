@@ -23,10 +23,10 @@ namespace Welrotec.SVM.Patch.Daemon
             if (TasksJsonFile == null)
                 throw new InvalidOperationException();
 
-            var sr = JsonConvert.DeserializeObject<TasksResponse>(File.ReadAllText(TasksJsonFile, Encoding.UTF8));
-            DaemonLogger.Log.TaskFetched(sr.Tasks.Count);
+            var response = JsonConvert.DeserializeObject<TasksResponse>(File.ReadAllText(TasksJsonFile, Encoding.UTF8));
+            DaemonLogger.Log.TaskFetched(response.Tasks.Count);
 
-            return sr;
+            return response;
         }
 
         public bool IsAuthenticated =>
