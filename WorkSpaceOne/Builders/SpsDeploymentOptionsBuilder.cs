@@ -39,9 +39,9 @@ namespace WorkSpaceOne.Builders
             {
                 InstallContext = "DEVICE",
                 DeviceRestart = GetRestartValue(),
-                RetryCount = 3,
-                RetryIntervalInMinutes = 5,
-                InstallTimeoutInMinutes = 60,
+                RetryCount = Constants.RetryCount,
+                RetryIntervalInMinutes = Constants.RetryIntervalInMinutes,
+                InstallTimeoutInMinutes = Constants.InstallTimeoutInMinutes,
                 InstallCommand = GetInstallCommandLine(),
                 AdminPrivileges = true
             };
@@ -51,7 +51,7 @@ namespace WorkSpaceOne.Builders
 
         private string GetRestartValue()
         {
-            if (_svmData.DeviceRestart?.Contains(3) == true)
+            if (_svmData.DeviceRestart?.Contains(Constants.DeviceRestartValue) == true)
             {
                 return "ForceRestart";
             }

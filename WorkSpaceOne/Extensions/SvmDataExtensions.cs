@@ -19,7 +19,7 @@ namespace WorkSpaceOne.Extensions
                 ActualFileVersion = svmData.ApplicationVersion.ToString(),
                 Criticality = svmData.Criticality == 0 ? -1 : 5 - svmData.Criticality,
                 ImportSource = "Enterprise",
-                DeviceType = "12",
+                DeviceType = Constants.Desktop,
                 BuildVersion = svmData.ProductCode ?? svmData.ApplicationVersion.ToString(),
                 AppVersion = svmData.ApplicationVersion.ToString(),
                 PushMode = "OnDemand",

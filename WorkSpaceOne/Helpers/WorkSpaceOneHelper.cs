@@ -36,7 +36,7 @@ namespace WorkSpaceOne.Helpers
 
     internal static SupportedModel GetSupportedModel()
     {
-      var model = new Model { ModelId = 83, ModelName = "Desktop" };
+      var model = new Model { ModelId = Constants.DesktopModelId, ModelName = Constants.DesktopModelName };
       return new SupportedModel { Model = { model } };
     }
 
