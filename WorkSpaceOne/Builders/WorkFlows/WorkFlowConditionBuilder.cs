@@ -61,7 +61,7 @@ namespace WorkSpaceOne.Builders.WorkFlows
 
         private static void AddPathRule(this List<Rule> rules, string path)
         {
-            Rule criteria = new Rule
+            Rule rule = new Rule
             {
                 Type = "Resource",
                 Criteria = new Criteria
@@ -71,12 +71,12 @@ namespace WorkSpaceOne.Builders.WorkFlows
                     Value = path
                 }
             };
-            rules.Add(criteria);
+            rules.Add(rule);
         }
 
         private static void AddVersionRule(this List<Rule> rules, VersionOperatorType type, Version version)
         {
-            Rule criteria = new Rule
+            Rule rule = new Rule
             {
                 Type = "Resource",
                 Criteria = new Criteria
@@ -86,12 +86,12 @@ namespace WorkSpaceOne.Builders.WorkFlows
                     Value = version.ToString()
                 }
             };
-            rules.Add(criteria);
+            rules.Add(rule);
         }
 
         private static void AddNameRule(this List<Rule> rules, string name)
         {
-            Rule criteria = new Rule
+            Rule rule = new Rule
             {
                 Type = "Resource",
                 Criteria = new Criteria
@@ -101,7 +101,7 @@ namespace WorkSpaceOne.Builders.WorkFlows
                     Value = name
                 }
             };
-            rules.Add(criteria);
+            rules.Add(rule);
         }
     }
 }

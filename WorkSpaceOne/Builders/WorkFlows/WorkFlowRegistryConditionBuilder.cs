@@ -9,7 +9,7 @@ namespace WorkSpaceOne.Builders.WorkFlows
     {
         internal static void AddRegistryTypeRule(this List<Rule> rules)
         {
-            Rule criteria = new Rule
+            Rule rule = new Rule
             {
                 Type = "Resource",
                 ConnectingOperator = ConnectingOperatorType.And.GetDescription(),
@@ -20,12 +20,12 @@ namespace WorkSpaceOne.Builders.WorkFlows
                     Value = "ExpandString"
                 }
             };
-            rules.Add(criteria);
+            rules.Add(rule);
         }
 
         internal static void AddRegistryValueRule(this List<Rule> rules, string registryValue)
         {
-            Rule criteria = new Rule
+            Rule rule = new Rule
             {
                 Type = "Resource",
                 ConnectingOperator = ConnectingOperatorType.And.GetDescription(),
@@ -36,7 +36,7 @@ namespace WorkSpaceOne.Builders.WorkFlows
                     Value = registryValue
                 }
             };
-            rules.Add(criteria);
+            rules.Add(rule);
         }
 
         internal static string GetResolvedRegistryPath(this WorkFlowContext context) =>
