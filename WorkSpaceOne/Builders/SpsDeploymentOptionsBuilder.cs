@@ -152,7 +152,7 @@ namespace WorkSpaceOne.Builders
             list.Add(_builder.GetRegistryExistsDataContingency(VersionConditionType.EqualTo,
                 _svmData.ApplicationUniqueId,
                 GetResolvedRegistryWow64Path(),
-                _paths.ToList().Count() == 0 ? LogicalConditionType.End : LogicalConditionType.Or));
+                _paths.Length == 0 ? LogicalConditionType.End : LogicalConditionType.Or));
             Version version = _svmData.PackageType == SpsPackageType.Uninstall ? new Version(_svmData.ApplicationVersion.Major, 99999, 99999, 99999) : _svmData.ApplicationVersion;
 
             foreach (var packagePath in _paths)

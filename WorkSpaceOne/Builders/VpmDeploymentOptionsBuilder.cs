@@ -151,7 +151,7 @@ namespace WorkSpaceOne.Builders
             if (Path.GetExtension(_svmData.PackageFilePath).ToLower() == ".msi") //Criteria to determine whether Installation of Application has happened.
             {
                 list.Add(_builder.GetAppExistsDataContingency(VersionConditionType.EqualTo,
-                _paths.ToList().Count() == 0 ? LogicalConditionType.End : LogicalConditionType.Or));
+                _paths.Length == 0 ? LogicalConditionType.End : LogicalConditionType.Or));
             }
 
             foreach (var packagePath in _paths)
