@@ -23,8 +23,7 @@ namespace WorkSpaceOnePublisher.Extensions
                     string responseText = reader.ReadToEnd();
                     if (responseText.TrimStart().StartsWith("<"))
                     {
-                        XDocument xDoc = XDocument.Parse(responseText, LoadOptions.None);
-                        resp2.XmlData = xDoc;
+                        resp2.XmlData = XDocument.Parse(responseText, LoadOptions.None);
                     }
                     else
                     {
@@ -55,15 +54,14 @@ namespace WorkSpaceOnePublisher.Extensions
 
                 try
                 {
-                    using (System.IO.StreamReader sr = new System.IO.StreamReader(webEx.Response.GetResponseStream()))
+                    using (StreamReader sr = new StreamReader(webEx.Response.GetResponseStream()))
                     {
                         string responseText = sr.ReadToEnd();
                         if (responseText.TrimStart().StartsWith("<"))
                         {
                             try
                             {
-                                XDocument xDoc = XDocument.Parse(responseText, LoadOptions.None);
-                                resp2.XmlData = xDoc;
+                                resp2.XmlData = XDocument.Parse(responseText, LoadOptions.None);
                             }
                             catch
                             {
@@ -99,7 +97,7 @@ namespace WorkSpaceOnePublisher.Extensions
             }
         }
 
-        public static async Task SetErrorAsync(this IWorkSpaceOneResponse resp, System.Net.Http.HttpResponseMessage response)
+        public static async Task SetErrorAsync(this IWorkSpaceOneResponse resp, HttpResponseMessage response)
         {
             var resp2 = (Response)resp;
             resp2.JsonData = null;
