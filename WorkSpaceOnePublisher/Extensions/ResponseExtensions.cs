@@ -15,7 +15,7 @@ namespace WorkSpaceOnePublisher.Extensions
 
         internal static void SetResponse(this IWorkSpaceOneResponse resp, HttpWebResponse response, HttpMethod httpMethod)
         {
-            var resp2 = (Response) resp;
+            var result = (Response) resp;
             using (Stream dataStream = response.GetResponseStream())
             {
                 using (StreamReader reader = new StreamReader(dataStream))
@@ -23,32 +23,32 @@ namespace WorkSpaceOnePublisher.Extensions
                     string responseText = reader.ReadToEnd();
                     if (responseText.TrimStart().StartsWith("<"))
                     {
-                        resp2.XmlData = XDocument.Parse(responseText, LoadOptions.None);
+                        result.XmlData = XDocument.Parse(responseText, LoadOptions.None);
                     }
                     else
                     {
-                        resp2.JsonData = responseText;
+                        result.JsonData = responseText;
                     }
                     
                 }
             }
 
-            resp2.StatusCode = response.StatusCode;
-            resp2.IsSuccess = true;
+            result.StatusCode = response.StatusCode;
+            result.IsSuccess = true;
         }
 
         public static void SetError(this IWorkSpaceOneResponse resp, Exception ex) 
         {
-            var resp2 = (Response)resp;
+            var result = (Response)resp;
             if (ex is WebException webEx)
             {
                 if (webEx.Status == WebExceptionStatus.ConnectionClosed || webEx.Response == null) // API or Site does not exist or did not answer
                 {
-                    resp2.Error.Message = webEx.Message;
-                    resp2.Error.Exception = webEx;
-                    resp2.Error.Data = webEx.Data;
-                    resp2.IsSuccess = false;
-                    resp2.StatusCode = webEx.Response == null ? HttpStatusCode.Unused : ((HttpWebResponse)webEx.Response).StatusCode;
+                    result.Error.Message = webEx.Message;
+                    result.Error.Exception = webEx;
+                    result.Error.Data = webEx.Data;
+                    result.IsSuccess = false;
+                    result.StatusCode = webEx.Response == null ? HttpStatusCode.Unused : ((HttpWebResponse)webEx.Response).StatusCode;
                     return;
                 }
 
@@ -61,55 +61,55 @@ namespace WorkSpaceOnePublisher.Extensions
                         {
                             try
                             {
-                                resp2.XmlData = XDocument.Parse(responseText, LoadOptions.None);
+                                result.XmlData = XDocument.Parse(responseText, LoadOptions.None);
                             }
                             catch
                             {
-                                resp2.JsonData = responseText;
+                                result.JsonData = responseText;
                             }
                         }
                         else
                         {
-                            resp2.JsonData = responseText;
+                            result.JsonData = responseText;
                         }
                     }
 
-                    resp2.StatusCode = webEx.Response == null ? HttpStatusCode.Unused : ((HttpWebResponse)webEx.Response).StatusCode;
-                    resp2.Error.Message = webEx.Message;
-                    resp2.Error.Exception = webEx;
-                    resp2.Error.Data = webEx.Data;
-                    resp2.IsSuccess = false;
+                    result.StatusCode = webEx.Response == null ? HttpStatusCode.Unused : ((HttpWebResponse)webEx.Response).StatusCode;
+                    result.Error.Message = webEx.Message;
+                    result.Error.Exception = webEx;
+                    result.Error.Data = webEx.Data;
+                    result.IsSuccess = false;
                 }
                 catch (Exception e)
                 {
-                    resp2.Error.Message = e.Message;
-                    resp2.Error.Exception = e;
-                    resp2.Error.Data = e.Data;
-                    resp2.IsSuccess = false;
+                    result.Error.Message = e.Message;
+                    result.Error.Exception = e;
+                    result.Error.Data = e.Data;
+                    result.IsSuccess = false;
                 }
             }
             else
             {
-                resp2.Error.Message = ex.Message;
-                resp2.Error.Exception = ex;
-                resp2.Error.Data = ex.Data;
-                resp2.IsSuccess = false;
+                result.Error.Message = ex.Message;
+                result.Error.Exception = ex;
+                result.Error.Data = ex.Data;
+                result.IsSuccess = false;
             }
         }
 
         public static async Task SetErrorAsync(this IWorkSpaceOneResponse resp, HttpResponseMessage response)
         {
-            var resp2 = (Response)resp;
-            resp2.JsonData = null;
+            var result = (Response)resp;
+            result.JsonData = null;
             if (response.Content != null)
             {
-                resp2.JsonData = await response.Content.ReadAsStringAsync();
+                result.JsonData = await response.Content.ReadAsStringAsync();
             }
-            resp2.StatusCode = response.StatusCode;
-            resp2.Error.Message = response.ReasonPhrase;
-            resp2.Error.Exception = null;
-            resp2.Error.Data = null;
-            resp2.IsSuccess = false;
+            result.StatusCode = response.StatusCode;
+            result.Error.Message = response.ReasonPhrase;
+            result.Error.Exception = null;
+            result.Error.Data = null;
+            result.IsSuccess = false;
         }
  
     }
