@@ -30,11 +30,11 @@ namespace WorkSpaceOnePublisher.Extensions
 
                 using (var streamReader = new System.IO.StreamReader(responseStream))
                 {
-                    var nextLine = streamReader.ReadToEnd();
+                    var content = streamReader.ReadToEnd();
                     // http completed; call back http content logger with the result
-                    WorkSpaceOnePublisherLogger.Log.HttpContent?.Invoke(Utilities.FormatJsonString(nextLine), httpMethod);
+                    WorkSpaceOnePublisherLogger.Log.HttpContent?.Invoke(Utilities.FormatJsonString(content), httpMethod);
 
-                    response.SetResponse(nextLine, httpWebResponse.StatusCode);
+                    response.SetResponse(content, httpWebResponse.StatusCode);
                     return;
                 }
             }

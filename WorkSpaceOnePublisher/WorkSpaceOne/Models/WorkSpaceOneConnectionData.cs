@@ -104,8 +104,8 @@ namespace WorkSpaceOne.Models
 		public override string getAuthorizationHeader(Uri url)
 		{
 
-			var environment = new ContentInfo(Encoding.UTF8.GetBytes(url.AbsolutePath));
-			SignedCms signedCms = new SignedCms(environment, true);
+			var content = new ContentInfo(Encoding.UTF8.GetBytes(url.AbsolutePath));
+			SignedCms signedCms = new SignedCms(content, true);
 			CmsSigner signer = new CmsSigner(Certificate)
 			{
 				IncludeOption = X509IncludeOption.EndCertOnly
