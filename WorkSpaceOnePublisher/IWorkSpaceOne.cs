@@ -50,8 +50,8 @@ namespace WorkSpaceOnePublisher
         private void ValidateSupportedModels()
         {
             IEnumerable<DeviceModel> packageModels = Utilities.GetJsonData<SupportedModels>(this._packageJson, "SupportedModels").Model;
-            DeviceModel obj = packageModels.First();
-            Utilities.HasValidData(obj);
+            DeviceModel firstModel = packageModels.First();
+            Utilities.HasValidData(firstModel);
         }
     }
 

@@ -17,8 +17,8 @@ namespace WorkSpaceOnePublisher.Helpers
             }
             else
             {
-                JObject obj = JObject.Parse(packageJson);
-                return obj[jsonNode].ToObject<T>();
+                JObject json = JObject.Parse(packageJson);
+                return json[jsonNode].ToObject<T>();
             }
         }
 
