@@ -34,7 +34,7 @@ namespace WorkSpaceOnePublisher
     /// Log action with the resulting http response.
     /// </summary>
     /// <param name="response"></param>
-    public delegate void LogHttpResponseCallback(System.Net.HttpWebResponse response);
+    public delegate void LogHttpResponseCallback(HttpWebResponse response);
 
     /// <summary>
     /// Log the url and http method before initiating the request.

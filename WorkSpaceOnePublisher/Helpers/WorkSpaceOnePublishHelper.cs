@@ -21,7 +21,7 @@ namespace WorkSpaceOnePublisher.Helpers
         {
             try
             {
-                var uri = _connectionData.GetUploadFileUri(System.IO.Path.GetFileName(filePath), organizationGroupId);
+                var uri = _connectionData.GetUploadFileUri(Path.GetFileName(filePath), organizationGroupId);
 
                 var restHelper = new RestHelper(_connectionData);
 
