@@ -37,9 +37,7 @@ namespace WorkSpaceOnePublisher.Helpers
             try
             {
                 dynamic parsedJson = JsonConvert.DeserializeObject(data);
-                string result = JsonConvert.SerializeObject(parsedJson, Newtonsoft.Json.Formatting.Indented);
-
-                return result;
+                return JsonConvert.SerializeObject(parsedJson, Formatting.Indented);
             }
             catch (Exception)
             {
