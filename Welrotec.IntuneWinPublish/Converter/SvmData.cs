@@ -29,7 +29,7 @@ namespace Welrotec.IntuneWinPublish.Converter
         [JsonProperty("vendor_name")]
         public string Publisher { get; set; }
 
-        // "1" when the task asks for custom naming (the SVM sends it as a boolean or 0/1, as 005 reads it).
+        // "1" when the task asks for custom naming (the SVM sends it as a boolean or 0/1, as the daemon reads it).
         [JsonIgnore]
         public string GalmevikCustomNaming { get; set; } = string.Empty;
 
