@@ -16,14 +16,14 @@ namespace Welrotec.IntuneWinPublish
         public static MobileAppContentFileContext GetMobileAppContentFile(MobileLobApp mobileApp, IntuneWinPackage intunePackage)
         {
 
-            var l = new FileInfo(intunePackage.IntuneWinFilePath).Length;
+            var encryptedSize = new FileInfo(intunePackage.IntuneWinFilePath).Length;
 
             return new MobileAppContentFileContext( 
             new MobileAppContentFile
             {
                 Name = mobileApp.FileName,
                 Size = intunePackage.IntuneApplicationInfo.UnencryptedContentSize,
-                SizeEncrypted = l,
+                SizeEncrypted = encryptedSize,
                 Manifest = null
 		});
         }

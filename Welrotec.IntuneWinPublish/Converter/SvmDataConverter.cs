@@ -319,8 +319,8 @@ namespace Welrotec.IntuneWinPublish.Converter
 
         public static string Base64Encode(string filePath)
         {
-            var plainTextBytes = System.IO.File.ReadAllText(filePath);
-            return System.Convert.ToBase64String(Encoding.UTF8.GetBytes(plainTextBytes));
+            var plainText = System.IO.File.ReadAllText(filePath);
+            return System.Convert.ToBase64String(Encoding.UTF8.GetBytes(plainText));
         }
 
    

@@ -132,11 +132,11 @@ namespace Welrotec.IntuneWinPublish.Lob
             await publishClient.AddApplicationCategoryAsync(uriBuilder, application.Id, appCategory);
         }
 
-        private async Task PostPublishCleanup(LobCreateAppContext contentFileContext)
+        private async Task PostPublishCleanup(LobCreateAppContext createAppContext)
         {
             Log("Cleaning up temporary resources.");
 
-            var extractedPath = contentFileContext?.IntuneWinPackageInfo?.IntuneWinExtractedPath;
+            var extractedPath = createAppContext?.IntuneWinPackageInfo?.IntuneWinExtractedPath;
 
             // Delete extracted directory
             if (Directory.Exists(extractedPath))
