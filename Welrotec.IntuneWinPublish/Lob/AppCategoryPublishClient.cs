@@ -23,9 +23,8 @@ namespace Welrotec.IntuneWinPublish.Lob
         public async Task<IEnumerable<MobileAppCategory>> GetAllAppCategoriesAsync()
         {
             var page = await _client.DeviceAppManagement.MobileAppCategories.Request().GetAsync();
-            var appCategories = await page.GetAllRecordsAsync();
 
-            return appCategories;
+            return await page.GetAllRecordsAsync();
         }
 
         public bool IsAppCategoryExists(string appCategory)

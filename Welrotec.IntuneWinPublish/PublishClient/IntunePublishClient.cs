@@ -41,10 +41,8 @@ namespace Welrotec.IntuneWinPublish.PublishClient
 
             mobileApp.GroupObjectIds = _intuneDeploymentData.IntuneObjectIds;
 
-            var response = AsyncExecutor.RunSync(() =>
+            return AsyncExecutor.RunSync(() =>
                   _client.PublishLobApplicationAsync(mobileApp)).Cast<PublishAppResponse>();
-
-            return response;
         }
 
         private void WriteLog(string message)
